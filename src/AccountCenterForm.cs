@@ -111,6 +111,7 @@ namespace GarviVo
             nav.Size = new Size(150, ClientSize.Height);
             nav.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
             nav.BackColor = Color.White;
+            nav.Paint += NavPadPaint;
             // This is a 1 px divider at x 149, the last column of the 150 px nav.
             Panel sep = new Panel(); sep.BackColor = Color.FromArgb(228, 233, 229); sep.Location = new Point(149, 0); sep.Size = new Size(1, ClientSize.Height); sep.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left; nav.Controls.Add(sep);
             Controls.Add(nav);
@@ -932,7 +933,7 @@ namespace GarviVo
 
 
         void ShowJoinDialog()
-        { using (var dlg=new JoinTeamDialog()) { if (dlg.ShowDialog(this)==DialogResult.OK) { RefreshMe();
+        { using (var dlg=new OnboardingForm()) { if (dlg.ShowDialog(this)==DialogResult.OK) { RefreshMe();
               } } }
 
 
@@ -2215,7 +2216,7 @@ public void ShowKicked()
                 BeginInvoke((Action)delegate
                 {
                     // 找到主页里的版本提示
-                    foreach (Control c in pHome.Controls)
+                    foreach (Control c in nav.Controls)
                     {
                         if (c.Name != "lblVer") continue;
                         if (v.ContainsKey("ok") && Convert.ToBoolean(v["ok"]) && v.ContainsKey("latest"))

@@ -111,7 +111,7 @@ namespace GarviVo
         /// most 14 chars, at most one child element). It returns 'clicked:&lt;label&gt;' or
         /// 'notfound'.
         /// </summary>
-        const string CLICK_WAITING_JS = @"
+        internal const string CLICK_WAITING_JS = @"
 (function(){
   var want=['等待备货','Ожидают сборки','Ожидает сборки'];
   var all=document.querySelectorAll('[role=""tab""],button,a,span,div');

@@ -112,7 +112,7 @@ namespace GarviVo
         }
 
         // 收款码：先找程序目录下的 img 子目录，再找程序目录本身
-        void LoadQr(PictureBox pic, string name)
+        internal static void LoadQr(PictureBox pic, string name)
         {
             try
             {

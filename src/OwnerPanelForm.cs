@@ -101,7 +101,7 @@ public class OwnerPanelForm : Form {
         lblMailStat = new Label { Location = new Point(120, 330), Size = new Size(660, 60), ForeColor = Ui.Gray };
         tMail.Controls.Add(lblMailStat);
         tabs.TabPages.Add(tMail);
-        tabs.SelectedIndexChanged += delegate { if (tabs.SelectedIndex == 4) LoadMail(); };
+        tabs.SelectedIndexChanged += delegate { if (tabs.SelectedIndex == 5) LoadMail(); };
 
         this.Load += delegate { ReloadAll(); };
     }

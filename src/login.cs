@@ -128,6 +128,14 @@ namespace GarviVo {
             else if (error == "bad_user") error = "账号格式不对";
             else if (error == "disabled") error = "账号已被停用，请联系团队管理员";
             else if (error == "device_limit") error = "该账号已在 " + (r.ContainsKey("limit") ? Convert.ToString(r["limit"]) : "?") + " 台电脑登录，请让管理员解绑后再试";
+            else if (error == "unverified") {
+              // 注册时邮箱没验证：先验证，验证通过再登录一次
+              string em = r.ContainsKey("email") ? Convert.ToString(r["email"]) : "";
+              using (VerifyCodeForm vf = new VerifyCodeForm(em, "验证邮箱", "这个账号的邮箱 " + em + " 还没验证。\n填注册时收到的验证码，没收到就点「重新发送」。")) {
+                if (vf.ShowDialog(this) == DialogResult.OK) { DoLogin(); return; }
+              }
+              error = "邮箱还没验证，验证后才能登录";
+            }
             // Network-type messages keep the typed password. Every other failure clears it so the
             // user retypes.
             lblMsg.Text = error; if (error != "连不上服务器" && error.IndexOf("网络") < 0) { tPass.Text = ""; tPass.Focus(); }
@@ -269,10 +277,10 @@ namespace GarviVo {
           }
           // permissions 是数组，长度就是权限数
           object pv;
-          if (m.TryGetValue("permissions", out pv) && pv is object[]) info.PermCount = ((object[])pv).Length;
+          if (m.TryGetValue("permissions", out pv) && pv is System.Collections.ICollection) info.PermCount = ((System.Collections.ICollection)pv).Count;
           object hv;
           // The total is permissions plus host_permissions. For example, 3 plus 2 gives 5.
-          if (m.TryGetValue("host_permissions", out hv) && hv is object[]) info.PermCount += ((object[])hv).Length;
+          if (m.TryGetValue("host_permissions", out hv) && hv is System.Collections.ICollection) info.PermCount += ((System.Collections.ICollection)hv).Count;
         }
       } catch { }
       return info;
@@ -321,17 +329,15 @@ namespace GarviVo {
       foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
       foreach (string d in Directory.GetDirectories(from)) CopyDir(d, Path.Combine(to, Path.GetFileName(d)));
     }
-    // .crx 是带头部的 zip：4 字节"Cr24" + 版本 + 两段（长度 + 内容） + 真正的 zip
+    // .crx 是带头部的 zip：4 字节"Cr24" + 版本 + 头部 + 真正的 zip
     private static bool CrxToZip(string crxPath, string zipOut) {
       try {
         byte[] all = File.ReadAllBytes(crxPath);
         if (all.Length < 16) return false;
         if (all[0] != (byte)'C' || all[1] != (byte)'r' || all[2] != (byte)'2' || all[3] != (byte)'4') return false;
-        int pos = 8; // 跳过 magic + 版本
-        // Both lengths are read with BitConverter. For example, hlen 162 and plen 128 give a zip
-        // start at 8+4+162+4+128 = 306.
-        int hlen = System.BitConverter.ToInt32(all, pos); pos += 4 + hlen;
-        int plen = System.BitConverter.ToInt32(all, pos); pos += 4 + plen;
+        // 版本 3：头长度 + 头；版本 2：公钥长度 + 签名长度 + 公钥 + 签名
+        int ver = System.BitConverter.ToInt32(all, 4), hlen = System.BitConverter.ToInt32(all, 8);
+        int pos = ver == 2 ? 16 + hlen + System.BitConverter.ToInt32(all, 12) : 12 + hlen;
         // Requires at least one byte of zip data after the header.
         if (pos >= all.Length) return false;
         using (FileStream fs = new FileStream(zipOut, FileMode.Create, FileAccess.Write)) fs.Write(all, pos, all.Length - pos);

@@ -1,0 +1,140 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+using static GarviVo.Tests.FormDrive;
+
+namespace GarviVo.Tests
+{
+    public class DialogTests
+    {
+        static bool Ok(Dictionary<string, object> d) { return Convert.ToBoolean(d["ok"]); }
+        static List<Dictionary<string, object>> L(Dictionary<string, object> d, string k) { return ((IEnumerable)d[k]).Cast<Dictionary<string, object>>().ToList(); }
+        static void As(string user, string pass) { Assert.True(Ok(SlApi.LoginV2(user, pass)), "登录 " + user); }
+        static void MailOn()
+        {
+            As("owner", "Owner1234");
+            Assert.True(Ok(SlApi.PostJson("/admin/mail/save", new Dictionary<string, object> { { "host", "smtp.example" }, { "port", "465" }, { "user", "bot@example.com" }, { "fromName", "renletor" }, { "pass", "auth" } })));
+        }
+        static bool Shows(Control f, string text) { return All<Label>(f).Any(l => l.Text == text); }
+
+        [Fact]
+        public void ConfirmAndInputAnswerWithTheClickedButton()
+        {
+            using (OnDialog<ConfirmDialog>(d => Btn(d, "取消").PerformClick()))
+                Assert.False(ConfirmDialog.Ask(null, "退出登录", "确定退出登录？", true));
+            bool single = false;
+            using (OnDialog<ConfirmDialog>(d => { single = All<Button>(d).Count == 1; Btn(d, "确定").PerformClick(); }))
+                Assert.True(ConfirmDialog.Ask(null, "注册成功", "你的登录账号是 u100001", false));
+            Assert.True(single);
+            using (var f = new InputDialog("加入快手团队（填邀请码）", ""))
+            using (OnDialog<InputDialog>(d => { All<TextBox>(d)[0].Text = "ab12cd"; Btn(d, "确定").PerformClick(); }))
+            {
+                Assert.Equal(DialogResult.OK, f.ShowDialog());
+                Assert.Equal("ab12cd", f.Value);
+            }
+        }
+
+        // 名字太短不发请求；开通申请走 /team/create，快手的走 /kefu/team/request，重复申请给出对应提示
+        [Fact]
+        public void CreateTeamDialogFilesTheRequestTheOwnerSees()
+        {
+            using (SlApiStand.Start("--user", "u:Passw0rd1"))
+            {
+                As("u", "Passw0rd1");
+                Func<string, string, CreateTeamDialog> submit = (app, name) =>
+                {
+                    var f = new CreateTeamDialog(app); f.Show();
+                    All<TextBox>(f)[0].Text = name; Btn(f, "我已付款，提交申请").PerformClick();
+                    Pump(() => f.DialogResult == DialogResult.OK || All<Label>(f).Any(l => l.ForeColor == Ui.Red && l.Text.Length > 0));
+                    return f;
+                };
+                using (var f = submit("", " 甲 ")) Assert.True(Shows(f, "请填团队名（至少 2 个字）"));
+                using (var f = submit("", "团队甲")) Assert.Equal(DialogResult.OK, f.DialogResult);
+                using (var f = submit("", "团队乙")) Assert.True(Shows(f, "你已经提交过申请，等待审核"));
+                using (var f = submit("kefu", "客服甲")) Assert.Equal(DialogResult.OK, f.DialogResult);
+                As("owner", "Owner1234");
+                Assert.Equal(new[] { "ozon 团队甲 u", "kefu 客服甲 u" }, L(SlApi.AdminTeams(), "pending").Select(p => p["app"] + " " + p["teamName"] + " " + p["user"]));
+            }
+        }
+
+        // 没配发信 → 提示；配好后发码，错码被拒，对的码把密码换掉
+        [Fact]
+        public void ResetFormMailsACodeAndSetsTheNewPassword()
+        {
+            using (var s = SlApiStand.Start())
+            {
+                string user = Convert.ToString(SlApi.Signup2("小李", "abc12345", "li@example.com")["user"]);
+                using (var f = new ResetForm())
+                {
+                    f.Show();
+                    var t = All<TextBox>(f);
+                    t[0].Text = "li@example.com";
+                    Btn(f, "发送验证码").PerformClick();
+                    Assert.True(Pump(() => Shows(f, "服务器还没配置发信邮箱，请联系管理员")));
+                    MailOn();
+                    Btn(f, "发送验证码").PerformClick();
+                    Assert.True(Pump(() => Shows(f, "验证码已发到邮箱，15 分钟内有效（没收到看垃圾箱）")));
+                    string code = s.LastCode("li@example.com");
+                    t[1].Text = code == "111111" ? "222222" : "111111"; t[2].Text = t[3].Text = "newpass99";
+                    Btn(f, "重置密码").PerformClick();
+                    Assert.True(Pump(() => Shows(f, "验证码不对")));
+                    t[1].Text = code;
+                    Btn(f, "重置密码").PerformClick();
+                    Assert.True(Pump(() => f.DialogResult == DialogResult.OK));
+                }
+                As(user, "newpass99");
+            }
+        }
+
+        // 公告 + 通知都带未读点列出来，看过的在服务端标成已读
+        [Fact]
+        public void MsgPopupListsUnreadAndMarksThemRead()
+        {
+            using (SlApiStand.Start("--user", "u:Passw0rd1"))
+            {
+                As("u", "Passw0rd1"); SlApi.TeamCreate("团队甲");
+                As("owner", "Owner1234");
+                SlApi.AdminDecideTeam(Convert.ToString(L(SlApi.AdminTeams(), "pending")[0]["id"]), true);
+                SlApi.AdminAnnSave("", "今晚维护", "23 点起停机 10 分钟", "all");
+                As("u", "Passw0rd1");
+                using (var f = new MsgPopupForm())
+                {
+                    f.Show();
+                    Assert.True(Pump(() => All<MsgRow>(f).Count == 2));
+                    Assert.Equal(new[] { "公告 今晚维护 True", "通知 开通团队申请已通过 True" }, All<MsgRow>(f).Select(r => r.Kind + " " + r.Title + " " + r.Unread));
+                    Assert.Contains(All<Label>(f), l => l.Text == "23 点起停机 10 分钟");
+                    Assert.True(Pump(() => ((IEnumerable)L(SlApi.AnnList(), "anns")[0]["readBy"]).Cast<object>().Contains("u")
+                        && L(SlApi.MsgList(), "msgs").All(m => Convert.ToBoolean(m["read"]))));
+                }
+            }
+        }
+
+        // 邮箱没验证的账号登录 → 弹验证码框，验证通过后自动再登录一次
+        [Fact]
+        public void UnverifiedLoginOpensTheCodeFormThenLogsInAgain()
+        {
+            using (var s = SlApiStand.Start())
+            {
+                MailOn();
+                string user = Convert.ToString(SlApi.Signup2("小王", "abc12345", "wang@example.com")["user"]);
+                string logged = "";
+                using (var f = new LoginForm())
+                using (OnDialog<VerifyCodeForm>(d => { All<TextBox>(d)[0].Text = s.LastCode("wang@example.com"); Btn(d, "验证").PerformClick(); }))
+                using (OnDialog<AccountCenterForm>(d => { logged = f.LoggedUser; d.Close(); }))
+                using (OnDialog<Form>(m => Btn(m, "Yes").PerformClick(), m => m.GetType().Name == "MessageBoxForm"))
+                {
+                    f.Show();
+                    var t = All<TextBox>(f);
+                    t[0].Text = user; t[1].Text = "abc12345";
+                    Btn(f, "登录").PerformClick();
+                    Assert.True(Pump(() => logged.Length > 0));
+                }
+                Program.exiting = false;
+                Assert.Equal(user, logged);
+            }
+        }
+    }
+}

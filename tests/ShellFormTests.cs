@@ -1,0 +1,141 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using static GarviVo.Tests.FormDrive;
+
+namespace GarviVo.Tests
+{
+    // 工作台：按 accounts.txt 开店铺标签、--js、--table、--cdptest、实拍图、心跳挤下线
+    public class ShellFormTests : IDisposable
+    {
+        static readonly string LogFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "error.log");
+        readonly long logStart;
+        ShellForm f;
+
+        public ShellFormTests()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            Program.OzonHost = "127.0.0.1:1";   // 连不上：页面是错误页，照样加载完
+            logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+        }
+
+        public void Dispose()
+        {
+            Program.runJs = ""; Program.cdpStore = ""; Program.openTable = false;
+            foreach (var x in Application.OpenForms.Cast<Form>().ToList()) x.Dispose();
+        }
+
+        ShellForm Open(string user, string accounts)
+        {
+            AppSession.User = user;
+            string list = Path.Combine(AppSession.DataDir(), "accounts.txt");
+            if (accounts == null) File.Delete(list); else File.WriteAllText(list, accounts);
+            f = new ShellForm();
+            f.Show();
+            return f;
+        }
+
+        string Log()
+        {
+            using (var s = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            { s.Position = logStart; return new StreamReader(s).ReadToEnd(); }
+        }
+
+        static bool Ready(Tab t) { return t != null && t.View.CoreWebView2 != null; }
+
+        [Fact]
+        public void OneTabPerStoreEachOnItsOwnProfile()
+        {
+            Open("shell1", "店A\t1\tk1\n\n店B\t2\tk2\n");
+            Assert.True(Pump(() => Ready(f.FindTab("店B")), 30000));
+            Assert.Equal(new[] { "店A", "店B" }, All<Button>(f).Where(b => b.Text.StartsWith("店")).Select(b => b.Text));
+            Assert.True(f.FindTab("店A").View.Visible);
+            Btn(f, "店B").PerformClick();
+            Assert.True(f.FindTab("店B").View.Visible);
+            Assert.False(f.FindTab("店A").View.Visible);
+            Assert.Equal(Program.OzBase + "/", f.FindTab("店B").View.CoreWebView2.Source.TrimEnd('/') + "/");
+            Assert.True(Directory.Exists(Path.Combine(BuyEnv.UserDataFolder(), BuyEnv.ProfileOf("店B"))));
+            Assert.Null(f.FindTab("店C"));
+        }
+
+        [Fact]
+        public void NoStoreListStillOpensTheSellerSite()
+        {
+            Open("shell2", null);
+            Assert.True(Pump(() => Ready(f.FindTab("")), 30000));
+            Assert.Equal(Program.OzBase, f.FindTab("").View.CoreWebView2.Source.TrimEnd('/'));
+        }
+
+        [Fact]
+        public void JsRunsOnceInTheFirstTabAndIsLogged()
+        {
+            Program.runJs = "6*7";
+            Open("shell3", "店A\t1\tk1\n店B\t2\tk2\n");
+            Assert.True(Pump(() => Log().Contains("[js] 店A → 42"), 30000));
+            Pump(() => false, 2000);
+            Assert.DoesNotContain("[js] 店B", Log());
+        }
+
+        [Fact]
+        public void TableFlagOpensTheProfitWindow()
+        {
+            Program.openTable = true;
+            Open("shell4", "店A\t1\tk1\n");
+            Assert.True(Pump(() => Application.OpenForms.OfType<ProfitForm>().Any(), 30000));
+            Assert.False(Program.openTable);
+        }
+
+        [Fact]
+        public void PastedPhotoIsSavedInTheStoresList()
+        {
+            Open("shell5", "店A\t1\tk1\n");
+            Assert.True(Pump(() => Ready(f.FindTab("店A")), 30000));
+            string list = Path.Combine(AppSession.DataDir(), "shots_店A.txt");
+            File.Delete(list);
+            using (var bmp = new Bitmap(60, 40)) Clipboard.SetImage(bmp);
+            Btn(f, "实拍图").PerformClick();
+            var w = Application.OpenForms.OfType<ImageWall>().Single();
+            w.PasteFromClipboard();
+            string shot = File.ReadAllLines(list).Single();
+            Assert.StartsWith("shots/", shot);
+            Assert.True(File.Exists(Path.Combine(AppSession.DataDir(), shot)));
+            w.Close();
+            Btn(f, "实拍图").PerformClick();
+            Assert.Equal(new[] { shot }, Application.OpenForms.OfType<ImageWall>().Single().Files);
+        }
+
+        [Fact]
+        public void CdpTestSavesAScreenshotOfThePostingsPage()
+        {
+            // EdgeCdp 只认 Windows 路径：工作目录里同名的文件过 File.Exists，Mono 启动时找 /Program Files/...
+            string edge = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/edge/msedge"));
+            foreach (var l in new[] { @"C:\Program Files\Microsoft\Edge\Application\msedge.exe", "/Program Files/Microsoft/Edge/Application/msedge.exe" })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(l)));
+                Process.Start("ln", "-sf \"" + edge + "\" \"" + l + "\"").WaitForExit();
+            }
+            Program.cdpStore = "店A";
+            Open("shell6", "店A\t1\tk1\n");
+            string png = Path.Combine(AppSession.DataDir(), "_cdp_店A.png");
+            File.Delete(png);
+            try
+            {
+                Assert.True(Pump(() => File.Exists(png) || Log().Contains("[CDP] 截图失败"), 60000));
+                Assert.Contains("[CDP] 启动 Edge → ok", Log());
+                Assert.Contains("[CDP] Eval → 127.0.0.1", Log());
+                using (var img = Image.FromFile(png)) Assert.Equal(1280, img.Width);
+            }
+            finally
+            {
+                // 关掉测试起的 Edge 替身
+                string v = new System.Net.WebClient().DownloadString("http://127.0.0.1:9222/json/version");
+                using (var c = new CdpSession()) if (c.Open(System.Text.RegularExpressions.Regex.Match(v, "ws://[^\"]+").Value)) c.Send("Browser.close", null);
+            }
+        }
+    }
+}
