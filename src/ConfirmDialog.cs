@@ -13,21 +13,21 @@ namespace GarviVo
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = false; MinimizeBox = false;
-            ClientSize = new Size(420, 240);
+            ClientSize = new Size(420, 210);
             BackColor = Ui.Bg;
             Font = new Font("Microsoft YaHei", 9f);
             var h = Ui.Lab(title, 24, 18, 372, 26);
             h.Font = new Font("Microsoft YaHei", 12.5f, FontStyle.Bold);
             h.ForeColor = Color.FromArgb(18, 84, 60);
             Controls.Add(h);
-            Controls.Add(Ui.Lab(text, 24, 54, 372, 120));
-            var ok = Ui.Btn("确定", 256, 184, 140, 38, true);
+            Controls.Add(Ui.Lab(text, 24, 54, 372, 96));
+            var ok = Ui.Btn("确定", 256, 156, 140, 38, true);
             ok.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
             Controls.Add(ok);
             this.AcceptButton = ok;
             if (ask)
             {
-                var cancel = Ui.Btn("取消", 124, 184, 120, 38);
+                var cancel = Ui.Btn("取消", 124, 156, 120, 38);
                 cancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
                 Controls.Add(cancel);
                 this.CancelButton = cancel;

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace GarviVo {
   // 圆角卡片：角外用父控件底色，里面 Fill 填充，Line 描边
   public class RoundPanel : Panel {
-    public Color Fill = Color.White, Line = Color.FromArgb(228, 233, 229);
+    public Color Fill = Color.White, Line = Color.Empty;   // Line 不设就不描边
     public int Radius = 12;
     public RoundPanel() { SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true); }
     protected override void OnPaintBackground(PaintEventArgs e) {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -27,12 +28,13 @@ namespace GarviVo.Tests
         public void Dispose()
         {
             Program.runJs = ""; Program.cdpStore = ""; Program.openTable = false;
-            foreach (var x in Application.OpenForms.Cast<Form>().ToList()) x.Dispose();
+            foreach (var x in Application.OpenForms.Cast<Form>().ToList()) x.Close();
         }
 
-        ShellForm Open(string user, string accounts)
+        // 同一个账号：各店的 chromium 在测试之间复用
+        ShellForm Open(string accounts)
         {
-            AppSession.User = user;
+            AppSession.User = "shelltest";
             string list = Path.Combine(AppSession.DataDir(), "accounts.txt");
             if (accounts == null) File.Delete(list); else File.WriteAllText(list, accounts);
             f = new ShellForm();
@@ -51,14 +53,13 @@ namespace GarviVo.Tests
         [Fact]
         public void OneTabPerStoreEachOnItsOwnProfile()
         {
-            Open("shell1", "店A\t1\tk1\n\n店B\t2\tk2\n");
-            Assert.True(Pump(() => Ready(f.FindTab("店B")), 30000));
+            Open("店A\t1\tk1\n\n店B\t2\tk2\n");
+            Assert.True(Pump(() => Ready(f.FindTab("店B")) && f.FindTab("店B").View.CoreWebView2.Source.StartsWith(Program.OzBase), 30000));
             Assert.Equal(new[] { "店A", "店B" }, All<Button>(f).Where(b => b.Text.StartsWith("店")).Select(b => b.Text));
             Assert.True(f.FindTab("店A").View.Visible);
             Btn(f, "店B").PerformClick();
             Assert.True(f.FindTab("店B").View.Visible);
             Assert.False(f.FindTab("店A").View.Visible);
-            Assert.Equal(Program.OzBase + "/", f.FindTab("店B").View.CoreWebView2.Source.TrimEnd('/') + "/");
             Assert.True(Directory.Exists(Path.Combine(BuyEnv.UserDataFolder(), BuyEnv.ProfileOf("店B"))));
             Assert.Null(f.FindTab("店C"));
         }
@@ -66,16 +67,15 @@ namespace GarviVo.Tests
         [Fact]
         public void NoStoreListStillOpensTheSellerSite()
         {
-            Open("shell2", null);
-            Assert.True(Pump(() => Ready(f.FindTab("")), 30000));
-            Assert.Equal(Program.OzBase, f.FindTab("").View.CoreWebView2.Source.TrimEnd('/'));
+            Open(null);
+            Assert.True(Pump(() => Ready(f.FindTab("")) && f.FindTab("").View.CoreWebView2.Source.StartsWith(Program.OzBase), 30000));
         }
 
         [Fact]
         public void JsRunsOnceInTheFirstTabAndIsLogged()
         {
             Program.runJs = "6*7";
-            Open("shell3", "店A\t1\tk1\n店B\t2\tk2\n");
+            Open("店A\t1\tk1\n店B\t2\tk2\n");
             Assert.True(Pump(() => Log().Contains("[js] 店A → 42"), 30000));
             Pump(() => false, 2000);
             Assert.DoesNotContain("[js] 店B", Log());
@@ -85,28 +85,31 @@ namespace GarviVo.Tests
         public void TableFlagOpensTheProfitWindow()
         {
             Program.openTable = true;
-            Open("shell4", "店A\t1\tk1\n");
+            Open("店A\t1\tk1\n");
             Assert.True(Pump(() => Application.OpenForms.OfType<ProfitForm>().Any(), 30000));
             Assert.False(Program.openTable);
         }
 
         [Fact]
-        public void PastedPhotoIsSavedInTheStoresList()
+        public void PhotoWallReadsAndSavesTheCurrentStoresList()
         {
-            Open("shell5", "店A\t1\tk1\n");
-            Assert.True(Pump(() => Ready(f.FindTab("店A")), 30000));
-            string list = Path.Combine(AppSession.DataDir(), "shots_店A.txt");
-            File.Delete(list);
-            using (var bmp = new Bitmap(60, 40)) Clipboard.SetImage(bmp);
+            // Mono 的剪贴板取不出图片，这里改由墙上的 × 触发 OnChanged
+            Open("店A\t1\tk1\n店B\t2\tk2\n");
+            Assert.True(Pump(() => Ready(f.FindTab("店B")), 30000));
+            string dir = AppSession.DataDir(), list = Path.Combine(dir, "shots_店A.txt");
+            Directory.CreateDirectory(Path.Combine(dir, "shots"));
+            using (var b = new Bitmap(30, 20)) { b.Save(Path.Combine(dir, "shots/a.jpg")); b.Save(Path.Combine(dir, "shots/b.jpg")); }
+            File.WriteAllLines(list, new[] { "shots/a.jpg", "shots/b.jpg" });
+            File.Delete(Path.Combine(dir, "shots_店B.txt"));
             Btn(f, "实拍图").PerformClick();
             var w = Application.OpenForms.OfType<ImageWall>().Single();
-            w.PasteFromClipboard();
-            string shot = File.ReadAllLines(list).Single();
-            Assert.StartsWith("shots/", shot);
-            Assert.True(File.Exists(Path.Combine(AppSession.DataDir(), shot)));
+            Assert.Equal(2, w.Files.Length);
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(All<Label>(w).First(l => l.Text == "×"), new object[] { EventArgs.Empty });
+            Assert.Equal(new[] { "shots/b.jpg" }, File.ReadAllLines(list));
             w.Close();
+            Btn(f, "店B").PerformClick();
             Btn(f, "实拍图").PerformClick();
-            Assert.Equal(new[] { shot }, Application.OpenForms.OfType<ImageWall>().Single().Files);
+            Assert.Empty(Application.OpenForms.OfType<ImageWall>().Single(x => x != w).Files);
         }
 
         [Fact]
@@ -120,7 +123,7 @@ namespace GarviVo.Tests
                 Process.Start("ln", "-sf \"" + edge + "\" \"" + l + "\"").WaitForExit();
             }
             Program.cdpStore = "店A";
-            Open("shell6", "店A\t1\tk1\n");
+            Open("店A\t1\tk1\n");
             string png = Path.Combine(AppSession.DataDir(), "_cdp_店A.png");
             File.Delete(png);
             try

@@ -15,7 +15,7 @@ namespace GarviVo.Tests
         static string Err(Dictionary<string, object> d) { return Convert.ToString(d["error"]); }
         static string S(Dictionary<string, object> d, string k) { return Convert.ToString(d[k]); }
         static List<Dictionary<string, object>> L(Dictionary<string, object> d, string k) { return ((IEnumerable)d[k]).Cast<Dictionary<string, object>>().ToList(); }
-        static void As(string user, string pass) { Assert.True(Ok(SlApi.LoginV2(user, pass)), "登录 " + user); }
+        static void As(string user, string pass) { var r = SlApi.LoginV2(user, pass); Assert.True(Ok(r), "登录 " + user + " " + Err(r)); }
         static List<string> Strs(object o) { return ((IEnumerable)o).Cast<object>().Select(Convert.ToString).ToList(); }
         static Dictionary<string, object> Post(string path, params object[] kv)
         {

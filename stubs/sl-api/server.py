@@ -785,6 +785,8 @@ GETS = {"/state": state_get, "/version": version_get}
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"   # keep-alive: the client's HttpClient reuses its connections
+
     def reply(self, code, body, ctype="application/json; charset=utf-8"):
         if isinstance(body, dict): body = json.dumps(body, ensure_ascii=False).encode()
         self.send_response(code)
