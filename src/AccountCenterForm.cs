@@ -812,6 +812,7 @@ namespace GarviVo
             btnTJoin.Click += delegate { ShowJoinDialog(); };
             btnTJoin.Visible = false;
             teamCard.Controls.Add(btnTJoin);
+            BuildTeamMembers();
         }
 
         // 团队成员列表
@@ -946,6 +947,8 @@ namespace GarviVo
             if (pTeam == null || lblTName == null) return;
             bool has = AppSession.Team.Length > 0;
             bool owner = AppSession.Role=="owner" || AppSession.Role=="admin";
+            tmList.Visible = has; btnTInvite.Visible = has && owner;
+            if (has) RefreshMemberCount();
             if (!has)
             {
                 lblTName.Text = "还没有加入团队";
