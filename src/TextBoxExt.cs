@@ -7,7 +7,7 @@ namespace GarviVo {
   public static class TextBoxExt {
     public static void PlaceholderTextSafe(TextBox t, string text) {
       Label hint = new Label(); hint.Text = text; hint.ForeColor = Ui.Gray; hint.BackColor = t.BackColor;
-      hint.AutoSize = false; hint.Location = new Point(2, 1); hint.Size = new Size(t.ClientSize.Width - 4, t.ClientSize.Height - 2);
+      hint.AutoSize = false; hint.Location = new Point(2, 0); hint.Size = new Size(t.ClientSize.Width - 4, t.ClientSize.Height);
       hint.TextAlign = ContentAlignment.MiddleLeft; hint.Cursor = Cursors.IBeam;
       hint.Click += delegate { t.Focus(); };
       t.Controls.Add(hint);

@@ -9,11 +9,17 @@ namespace GarviVo.Tests
 {
     public class ExtensionsFormTests
     {
-        [Fact]
-        public void ImportThreeKindsSwitchOneOffRemoveOne()
+        // 清单和导入的副本都在程序目录里，其它测试的浏览器会按清单加载扩展：前后都清掉
+        static void Clean()
         {
             try { Directory.Delete(Extensions.Dir, true); } catch { }
             File.Delete(Extensions.ListFile); File.Delete(Extensions.DisabledFile);
+        }
+
+        [Fact]
+        public void ImportThreeKindsSwitchOneOffRemoveOne()
+        {
+            Clean();
             string src = Path.Combine(Path.GetTempPath(), "exttest_" + Guid.NewGuid().ToString("N")), dir = Path.Combine(src, "demo");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "manifest.json"), "{\"name\":\"演示\",\"version\":\"1.2\",\"permissions\":[\"tabs\"],\"host_permissions\":[\"https://*/*\"]}");
@@ -22,7 +28,7 @@ namespace GarviVo.Tests
             // CRX3：Cr24 + 版本 3 + 头长度 + 头 + zip
             File.WriteAllBytes(crx, System.Text.Encoding.ASCII.GetBytes("Cr24").Concat(BitConverter.GetBytes(3)).Concat(BitConverter.GetBytes(5)).Concat(new byte[5]).Concat(File.ReadAllBytes(zip)).ToArray());
             File.WriteAllText(Path.Combine(src, "x.txt"), "");
-            using (var f = new ExtensionsForm())
+            try { using (var f = new ExtensionsForm())
             {
                 f.Show();
                 f.ImportPath(Path.Combine(src, "x.txt"));
@@ -39,13 +45,13 @@ namespace GarviVo.Tests
                 Assert.Equal(new[] { on[0] }, Extensions.LoadDisabled());
 
                 // 停用的排在最后：第一个「移除」是 pack
-                var t = OnDialog<ConfirmDialog>(d => Btn(d, "确定").PerformClick());
-                Btn(f, "移除").PerformClick(); t.Dispose();
+                using (OnDialog<ConfirmDialog>(d => Btn(d, "确定").PerformClick())) Btn(f, "移除").PerformClick();
                 Pump(() => All<SwitchBox>(f).Count == 2);
                 Assert.False(Directory.Exists(on[1]));
                 Assert.Equal(new[] { on[2] }, Extensions.LoadEnabled());
                 Assert.Equal(new[] { on[0] }, Extensions.LoadDisabled());
-            }
+            } }
+            finally { Clean(); Directory.Delete(src, true); }
         }
     }
 }

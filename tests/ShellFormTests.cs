@@ -27,8 +27,9 @@ namespace GarviVo.Tests
 
         public void Dispose()
         {
-            Program.runJs = ""; Program.cdpStore = ""; Program.openTable = false;
-            foreach (var x in Application.OpenForms.Cast<Form>().ToList()) x.Close();
+            Program.runJs = ""; Program.cdpStore = ""; Program.openTable = false; Program.exiting = false; Program.accountForm = null;
+            if (f != null && !f.IsDisposed) f.Close();
+            foreach (var x in Application.OpenForms.Cast<Form>().ToList()) x.Dispose();
         }
 
         // 同一个账号：各店的 chromium 在测试之间复用
@@ -138,6 +139,33 @@ namespace GarviVo.Tests
                 // 关掉测试起的 Edge 替身
                 string v = new System.Net.WebClient().DownloadString("http://127.0.0.1:9222/json/version");
                 using (var c = new CdpSession()) if (c.Open(System.Text.RegularExpressions.Regex.Match(v, "ws://[^\"]+").Value)) c.Send("Browser.close", null);
+            }
+        }
+
+        [Fact]
+        public void TopBarShowsTeamMembersAndWhoIsOnline()
+        {
+            using (SlApiStand.Start("--user", "u:Passw0rd1:团队A", "--user", "v:Passw0rd1:团队A"))
+            {
+                Assert.True(Convert.ToBoolean(SlApi.LoginV2("u", "Passw0rd1")["ok"]));
+                f = new ShellForm(); f.Show();
+                Assert.True(Pump(() => All<Label>(f).Any(l => l.Text == "成员 2 · 在线 1    ● u  ○ v"), 20000), string.Join("|", All<Label>(f).Select(l => l.Text)));
+            }
+        }
+
+        [Fact]
+        public void LoginOnAnotherMachineClosesTheWorkbenchAndShowsTheKick()
+        {
+            using (SlApiStand.Start("--user", "u:Passw0rd1:团队A"))
+            {
+                Assert.True(Convert.ToBoolean(SlApi.LoginV2("u", "Passw0rd1")["ok"]));
+                Assert.True(Convert.ToBoolean(SlApi.PostJson("/login", new System.Collections.Generic.Dictionary<string, object> { { "user", "u" }, { "pass", "Passw0rd1" }, { "machineId", "other-pc" } })["ok"]));
+                var acct = Program.accountForm = new AccountCenterForm(); acct.Show();
+                f = new ShellForm(); f.Show();
+                Assert.True(Pump(() => f.IsDisposed, 20000));
+                Assert.True(Program.exiting);
+                Assert.Equal("", SlApi.Token);
+                Assert.Contains(All<Label>(acct), l => l.Visible && l.Text == "你的账号已在另一台电脑登录，本机已退出");
             }
         }
     }
