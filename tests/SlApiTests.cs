@@ -146,7 +146,7 @@ namespace GarviVo.Tests
                 }
                 As("boss", "Passw0rd1");
                 string temp = S(SlApi.TeamResetPass("m1"), "pass");   // 管理员重置后，成员用临时密码登录必须改密
-                As("m1", temp + "");Assert.Equal("x", temp);
+                As("m1", temp);
                 Assert.True(AppSession.MustChangePass);
                 Assert.True(Ok(Post("/passwd", "pass", "mine1234")));
                 Assert.Equal("not_admin", Err(SlApi.TeamInvite()));
@@ -154,7 +154,7 @@ namespace GarviVo.Tests
                 As("boss", "Passw0rd1");
                 Assert.Equal("owner_cannot_leave", Err(SlApi.TeamLeave()));
                 Assert.True(Ok(SlApi.TeamDissolve()));
-                As("m1", "Passw0rd1");
+                As("m1", "mine1234");
                 Assert.Equal("", AppSession.Team);
             }
         }

@@ -796,7 +796,6 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(body)
 
     def run(self, fn, p):
-        open("/tmp/sl-debug.log","a").write("%d %s %s %s %s\n" % (now(), threading.get_ident(), self.path, dict(self.headers), p))
         with LOCK:
             try: r = dict(fn(p), ok=True)
             except Err as e: r = dict(e.extra, ok=False, error=e.code)
