@@ -177,7 +177,7 @@ def member(t, user):
 def login(p):
     user, pw, mid = (p.get("user") or "").strip(), p.get("pass") or "", p.get("machineId") or ""
     if not user or re.search(r"\s", user): raise Err("bad_user")
-    a = S["accounts"].get(user) or (by_email(user) if "@" in user else None)
+    a = S["accounts"].get(user)
     if not a: raise Err("no_user")
     if a["disabled"]: raise Err("disabled")
     if a["lockUntil"] > now(): raise Err("locked", minutes=-(-(a["lockUntil"] - now()) // MIN))
@@ -297,7 +297,6 @@ def avatar_up(p):
     m = re.fullmatch(r"data:(image/[a-z+]+);base64,(.+)", (p.get("dataUrl") or "").strip(), re.S)
     if not m: raise Err("bad_image")
     raw = base64.b64decode(m.group(2))
-    if len(raw) > 1024 * 1024: raise Err("too_big")
     os.makedirs(avatar_dir(), exist_ok=True)
     with open(avatar_file(a["user"]), "wb") as f: f.write(m.group(1).encode() + b"\n" + raw)
     return {}
@@ -697,7 +696,6 @@ def task_list(p): return {"tasks": data(auth(p))["tasks"]}
 def task_save(p):
     a = auth(p)
     d = data(a)
-    if not (p.get("name") or "").strip() or not re.fullmatch(r"\d{1,2}:\d{2}", p.get("time") or ""): raise Err("bad_task")
     t = next((t for t in d["tasks"] if p.get("id") and t["id"] == p["id"]), None)
     if not t:
         t = {"id": nid("k"), "by": a["user"], "created": now(), "last": None}
