@@ -96,7 +96,7 @@ namespace GarviVo
             tabs.TabPages.Add(tCreate);
 
             /* ───────────── 底部 ───────────── */
-            lblStat = Ui.Lab("", 20, 430, 400, 22);
+            lblStat = Ui.Lab("", 20, 430, 300, 22);
             lblStat.ForeColor = Ui.Gray;
             Controls.Add(lblStat);
             btnRefresh = Ui.Btn("刷新状态", 330, 428, 100, 32);
