@@ -16,7 +16,7 @@ namespace GarviVo.Tests
             return o;
         }
         public static Button Btn(Control c, string text) { return All<Button>(c).First(b => b.Text == text); }
-        public static bool Pump(Func<bool> until, int ms = 15000)
+        public static bool Pump(Func<bool> until, int ms = 60000)
         {
             var end = DateTime.Now.AddMilliseconds(ms);
             while (!until() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }

@@ -19,6 +19,7 @@ namespace GarviVo.Tests
 
         public static SlApiStand Start(params string[] extraArgs)
         {
+            System.Threading.ThreadPool.SetMinThreads(64, 64);   // 前面测试留下的后台请求别把线程池占满
             var s = new SlApiStand();
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
             s.Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
