@@ -1131,7 +1131,7 @@ namespace GarviVo
                     string err = (r != null && r.ContainsKey("error")) ? Convert.ToString(r["error"]) : "";
                     if (err.Length > 0) { lblKMsg.Text = "生成失败：" + KefuErrText(err); return; }
                     string code = r.ContainsKey("code") ? Convert.ToString(r["code"]) : "";
-                    lblKMsg.Text = "邀请码：" + code + "（24 小时有效）";
+                    MessageBox.Show("邀请码：" + code + "（24 小时有效）", "renletor");   // 提示行每 3 秒会被运行状态刷掉，用弹框
                 });
             });
         }
