@@ -138,6 +138,7 @@ namespace GarviVo
                     using (var watcher = new ExtensionsForm()) Application.Run(watcher);
                     return;
                 }
+                if (buyProbe.Length > 0 || buySyncStores.Length > 0) AppSession.Load();   // 探测 / 同步直接跑：用上次登录那个账号的目录和店铺画像
                 if (!string.IsNullOrEmpty(buyProbe)) {
                     BuyProbe.Run(buyProbe);
                     return;
