@@ -61,6 +61,7 @@ namespace GarviVo
                     if (Program.openTable) { Program.openTable = false; new ProfitForm(await GetEnv()).Show(); }
                 }
                 catch (Exception ex) { Program.Log("[工作台] 打开标签失败: " + ex.Message); }
+                if (IsDisposed) return;   // 标签还没开完窗口就关了：心跳等都不再起
                 if (Program.cdpStore.Length > 0) Task.Factory.StartNew(delegate { CdpTest(Program.cdpStore); });
                 PromoStartIfAsked();
                 beat = new Timer { Interval = 30000 };

@@ -45,8 +45,18 @@ namespace GarviVo.Tests
 
         string Log()
         {
+            if (!File.Exists(LogFile)) return "";
             using (var s = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             { s.Position = logStart; return new StreamReader(s).ReadToEnd(); }
+        }
+
+        // 失败时说明页面停在哪：控件记下的地址、页面自己的地址、日志
+        string Where(Tab t)
+        {
+            if (!Ready(t)) return "no tab | " + Log();
+            var href = t.View.CoreWebView2.ExecuteScriptAsync("location.href");
+            Pump(() => href.IsCompleted, 5000);
+            return t.View.CoreWebView2.Source + " | " + (href.IsCompleted ? href.Result : "no answer") + " | " + Log();
         }
 
         static bool Ready(Tab t) { return t != null && t.View.CoreWebView2 != null; }
@@ -55,7 +65,8 @@ namespace GarviVo.Tests
         public void OneTabPerStoreEachOnItsOwnProfile()
         {
             Open("店A\t1\tk1\n\n店B\t2\tk2\n");
-            Assert.True(Pump(() => Ready(f.FindTab("店B")) && f.FindTab("店B").View.CoreWebView2.Source.StartsWith(Program.OzBase), 30000));
+            bool ok = Pump(() => Ready(f.FindTab("店B")) && f.FindTab("店B").View.CoreWebView2.Source.StartsWith(Program.OzBase));
+            Assert.True(ok, ok ? "" : Where(f.FindTab("店B")));
             Assert.Equal(new[] { "店A", "店B" }, All<Button>(f).Where(b => b.Text.StartsWith("店")).Select(b => b.Text));
             Assert.True(f.FindTab("店A").View.Visible);
             Btn(f, "店B").PerformClick();
@@ -69,7 +80,8 @@ namespace GarviVo.Tests
         public void NoStoreListStillOpensTheSellerSite()
         {
             Open(null);
-            Assert.True(Pump(() => Ready(f.FindTab("")) && f.FindTab("").View.CoreWebView2.Source.StartsWith(Program.OzBase), 30000));
+            bool ok = Pump(() => Ready(f.FindTab("")) && f.FindTab("").View.CoreWebView2.Source.StartsWith(Program.OzBase));
+            Assert.True(ok, ok ? "" : Where(f.FindTab("")));
         }
 
         [Fact]
@@ -77,7 +89,7 @@ namespace GarviVo.Tests
         {
             Program.runJs = "6*7";
             Open("店A\t1\tk1\n店B\t2\tk2\n");
-            Assert.True(Pump(() => Log().Contains("[js] 店A → 42"), 30000));
+            Assert.True(Pump(() => Log().Contains("[js] 店A → 42")), Log());
             Pump(() => false, 2000);
             Assert.DoesNotContain("[js] 店B", Log());
         }
@@ -87,7 +99,7 @@ namespace GarviVo.Tests
         {
             Program.openTable = true;
             Open("店A\t1\tk1\n");
-            Assert.True(Pump(() => Application.OpenForms.OfType<ProfitForm>().Any(), 30000));
+            Assert.True(Pump(() => Application.OpenForms.OfType<ProfitForm>().Any()), Log());
             Assert.False(Program.openTable);
         }
 
@@ -96,7 +108,7 @@ namespace GarviVo.Tests
         {
             // Mono 的剪贴板取不出图片，这里改由墙上的 × 触发 OnChanged
             Open("店A\t1\tk1\n店B\t2\tk2\n");
-            Assert.True(Pump(() => Ready(f.FindTab("店B")), 30000));
+            Assert.True(Pump(() => Ready(f.FindTab("店B"))), Log());
             string dir = AppSession.DataDir(), list = Path.Combine(dir, "shots_店A.txt");
             Directory.CreateDirectory(Path.Combine(dir, "shots"));
             using (var b = new Bitmap(30, 20)) { b.Save(Path.Combine(dir, "shots/a.jpg")); b.Save(Path.Combine(dir, "shots/b.jpg")); }
@@ -129,7 +141,7 @@ namespace GarviVo.Tests
             File.Delete(png);
             try
             {
-                Assert.True(Pump(() => File.Exists(png) || Log().Contains("[CDP] 截图失败"), 60000));
+                Assert.True(Pump(() => Log().Contains("[CDP] 截图")), Log());   // 已存 / 失败：文件写完才记
                 Assert.Contains("[CDP] 启动 Edge → ok", Log());
                 Assert.Contains("[CDP] Eval → 127.0.0.1", Log());
                 using (var img = Image.FromFile(png)) Assert.Equal(1280, img.Width);
@@ -137,8 +149,12 @@ namespace GarviVo.Tests
             finally
             {
                 // 关掉测试起的 Edge 替身
-                string v = new System.Net.WebClient().DownloadString("http://127.0.0.1:9222/json/version");
-                using (var c = new CdpSession()) if (c.Open(System.Text.RegularExpressions.Regex.Match(v, "ws://[^\"]+").Value)) c.Send("Browser.close", null);
+                try
+                {
+                    string v = new System.Net.WebClient().DownloadString("http://127.0.0.1:9222/json/version");
+                    using (var c = new CdpSession()) if (c.Open(System.Text.RegularExpressions.Regex.Match(v, "ws://[^\"]+").Value)) c.Send("Browser.close", null);
+                }
+                catch { }
             }
         }
 

@@ -86,7 +86,7 @@ namespace Microsoft.Web.WebView2.Core
             var w = new CoreWebView2 { browser = b, target = id, ui = ui };
             w.Cdp = await Cdp.Open("ws://127.0.0.1:" + b.Port + "/devtools/page/" + id);
             w.Cdp.OnEvent = w.OnEvent;
-            w.Cdp.Call("Page.enable");
+            await w.Cdp.Call("Page.enable");   // 先等它生效：否则新页面换进程时可能漏掉第一次 frameNavigated
             w.EnableFetch();
             return w;
         }
