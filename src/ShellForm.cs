@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -250,8 +251,8 @@ namespace GarviVo
 (function(){
   function tx(e){return e?((e.innerText||e.textContent||'')+'').replace(/\s+/g,' ').trim():'';}
   return JSON.stringify([].map.call(document.querySelectorAll('table tbody tr'),function(r){
-    var d=r.querySelector('[data-widget*=""orderDetails""]')||r, im=d.querySelector('img'), m=/(\d+)\s*(件|шт)/.exec(tx(d));
-    return {posting:tx(d.querySelector('a')),product:tx(d.querySelector('span')),qty:m?+m[1]:1,
+    var d=r.querySelector('[data-widget*=""orderDetails""]')||r, im=d.querySelector('img'), sp=d.querySelector('span'), m=/^(\d+)\s*(件|шт)/.exec(tx(sp&&sp.nextElementSibling));
+    return {posting:tx(d.querySelector('a')),product:tx(sp),qty:m?+m[1]:1,
       image:im?(im.getAttribute('src')||''):'',deadline:tx(r.querySelector('[data-widget*=""shipmentDateLogistic""]'))};
   }).filter(function(o){return o.posting;}));
 })()";
@@ -381,9 +382,11 @@ namespace GarviVo
             term.Show(this);
             hud.ShowTop(this);
             // 小窗的停止/暂停与面板按钮走同一套状态
-            hud.OnStop += delegate { p.StopRequested = true; p.Append("已请求停止（点继续可恢复）", 1); };
+            // 小窗点停止 = 点面板自己的停止（按钮变「继续」）；小窗自己会记一行，面板的 OnStop 就不再记
+            bool hudStop = false;
+            hud.OnStop += delegate { if (p.StopRequested) return; hudStop = true; p.Controls.OfType<Button>().First(b => b.Text == "停止").PerformClick(); hudStop = false; };
             hud.OnPauseToggle += delegate { p.Paused = hud.Paused; };
-            p.OnStop += delegate { hud.Append("已请求停止…", 1); };
+            p.OnStop += delegate { if (!hudStop) hud.Append("已请求停止…", 1); };
             p.OnResume += delegate { hud.Append("已恢复继续", 1); };
             p.ResetRun();
 

@@ -14,7 +14,7 @@ namespace GarviVo.Tests
     {
         public const string Data = @"{
  ""店A"":{""password"":""a1"",""postings"":[
-  {""posting"":""0112-0001-1"",""product"":""保温杯"",""qty"":2,""image"":""https://img.example/1.jpg"",""deadline"":""2025-06-01 18:00"",""status"":""awaiting_packaging""},
+  {""posting"":""0112-0001-1"",""product"":""餐具5件套"",""qty"":2,""image"":""https://img.example/1.jpg"",""deadline"":""2025-06-01 18:00"",""status"":""awaiting_packaging""},
   {""posting"":""0112-0002-1"",""product"":""折叠伞"",""qty"":1,""image"":""https://img.example/2.jpg"",""deadline"":""2025-06-02 12:00"",""status"":""awaiting_packaging""},
   {""posting"":""0112-0003-1"",""product"":""数据线"",""qty"":3,""image"":""https://img.example/3.jpg"",""deadline"":""2025-05-30 10:00"",""status"":""awaiting_deliver""}],
   ""promos"":[{""id"":""101"",""product"":""保温杯"",""price"":1200,""max"":990},{""id"":""102"",""product"":""折叠伞"",""price"":800,""max"":700,""in"":true,""promo"":650},
@@ -61,7 +61,7 @@ namespace GarviVo.Tests
                     var todo = Todo();
                     Assert.Equal(new[] { "0112-0001-1", "0112-0002-1" }, todo.Select(x => (string)x["posting"]));
                     var one = todo[0];
-                    Assert.Equal(new object[] { "店A", "保温杯", 2, "https://img.example/1.jpg", "2025-06-01 18:00", false },
+                    Assert.Equal(new object[] { "店A", "餐具5件套", 2, "https://img.example/1.jpg", "2025-06-01 18:00", false },
                         new[] { one["store"], one["product"], one["qty"], one["image"], one["deadline"], one["done"] });
                 }
                 Assert.Equal("2025-06-02 12:00", Program.DeadlineByPosting["0112-0002-1"]);

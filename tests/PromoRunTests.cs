@@ -31,6 +31,11 @@ namespace GarviVo.Tests
                 f.Show();
                 PromoTerminal term = null;
                 Assert.True(Pump(() => (term = Application.OpenForms.OfType<PromoTerminal>().FirstOrDefault()) != null && term.Promo.IsWaitingUser, 90000));
+                // 小窗的「停止」和面板自己的一样：面板按钮变「继续」，点它接着跑
+                Btn(Application.OpenForms.OfType<PromoHud2>().Single(), "停止").PerformClick();
+                Assert.True(term.Promo.StopRequested);
+                Btn(term, "继续").PerformClick();
+                Assert.False(term.Promo.StopRequested);
                 // 店B 没登录：人在它的标签里登录后点「重来」，这家重跑
                 Assert.True(SellerStand.SignIn(f.FindTab("店B"), "店B", "b1"));
                 Btn(term, "重来").PerformClick();

@@ -51,8 +51,9 @@ namespace Microsoft.Web.WebView2.WinForms
             try
             {
                 var ms = new MemoryStream();
-                await CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, ms);
-                if (ms.Length > 0 && !IsDisposed)
+                // 截图回包可能一直不来（页面正在跳转时）：最多等 3 秒，下一次再截
+                var cap = CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, ms);
+                if (await Task.WhenAny(cap, Task.Delay(3000)) == cap && ms.Length > 0 && !IsDisposed)
                 {
                     Image old = shot;
                     ms.Position = 0;
