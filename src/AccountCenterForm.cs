@@ -55,7 +55,7 @@ namespace GarviVo
         Label lblRoleBadge; // “平台管理员”金色标签
         PictureBox btnMail;   // 信封按钮
         Label lblHello, lblDate, lblUnread;
-        Button btnTInvite;
+        Button btnTInvite, btnTReq;
         // 快手团队页（和 Ozon 团队独立）
         Panel pKefu; Button bKefuNav; Label lblKInfo; Label lblKMsg;
         System.Windows.Forms.Timer kefuTimer;
@@ -192,7 +192,8 @@ namespace GarviVo
             nav.Controls.Add(bAcct);
             Button bLogout = NavBtn("退出登录", 266); ((NavButton)(object)bLogout).DotStyle = true;
             // Logout clears the session and auth and closes with DialogResult.Cancel. exiting is
-            // set first for the same reason as in OnFormClosing.
+            // set first for the same reason as in OnFormClosing, and it tells OnFormClosing the
+            // user has already confirmed.
             bLogout.Click += delegate
             {
                 if (!ConfirmDialog.Ask(this, "退出登录", "确定退出登录？退出后需要重新输入密码。", true)) return;
@@ -212,15 +213,15 @@ namespace GarviVo
 
             // All pages are built into body before FillLocal and ShowPage, because those write to
             // the pages' labels and toggle their visibility. BuildKefuPage also starts the 3 s
-            // process poll.
+            // process poll. The preferences load first: BuildAcct draws the auto-launch toggles
+            // from them, and TryAutoLaunchOnce reads them after Shown.
+            try { AppSession.LoadPrefs(); } catch { }
             BuildHome();
             BuildJoin();
             BuildCreate();
             BuildAcct();
             BuildTeamPage();
             BuildKefuPage();
-            // These preferences are what TryAutoLaunchOnce reads after Shown.
-            try { AppSession.LoadPrefs(); } catch { }
             try { PushStoreKeysOnce(); } catch { }
             FillLocal();
             ShowPage("home");
@@ -826,6 +827,54 @@ namespace GarviVo
             btnTInvite.Text = "邀请成员"; btnTInvite.Size = new Size(120, 34); btnTInvite.Location = new Point(20, 490); btnTInvite.FlatStyle = FlatStyle.Flat; btnTInvite.BackColor = Color.FromArgb(240, 247, 243); btnTInvite.Visible = false;
             btnTInvite.Click += delegate { DoInvite(); };
             pTeam.Controls.Add(btnTInvite);
+            btnTReq = new Button();
+            btnTReq.Text = "加入申请"; btnTReq.Size = new Size(120, 34); btnTReq.Location = new Point(152, 490); btnTReq.FlatStyle = FlatStyle.Flat; btnTReq.BackColor = Color.FromArgb(240, 247, 243); btnTReq.Visible = false;
+            btnTReq.Click += delegate { DoRequests(); };
+            pTeam.Controls.Add(btnTReq);
+        }
+
+        // 加入申请：逐条问同意 / 拒绝，再一起交给服务器，最后刷新成员列表
+        void DoRequests()
+        {
+            btnTReq.Enabled = false;
+            Task.Factory.StartNew(delegate
+            {
+                var r = SlApi.TeamRequests();
+                BeginInvoke((Action)delegate
+                {
+                    btnTReq.Enabled = true;
+                    if (!r.ContainsKey("ok") || !Convert.ToBoolean(r["ok"])) { MessageBox.Show("读取申请失败：" + (r.ContainsKey("error") ? Convert.ToString(r["error"]) : ""), "renletor"); return; }
+                    var picks = new List<KeyValuePair<string, bool>>();
+                    int n = 0;
+                    object lv;
+                    if (r.TryGetValue("requests", out lv) && lv is System.Collections.IEnumerable)
+                        foreach (object o in (System.Collections.IEnumerable)lv)
+                        {
+                            var d = o as Dictionary<string, object>;
+                            if (d == null) continue;
+                            n++;
+                            var a = MessageBox.Show(Convert.ToString(d["name"]) + "（" + Convert.ToString(d["user"]) + "）申请加入团队。\n\n是 = 同意，否 = 拒绝，取消 = 先不处理", "renletor", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                            if (a != DialogResult.Cancel) picks.Add(new KeyValuePair<string, bool>(Convert.ToString(d["id"]), a == DialogResult.Yes));
+                        }
+                    if (n == 0) { MessageBox.Show("没有待处理的加入申请。", "renletor"); return; }
+                    Task.Factory.StartNew(delegate
+                    {
+                        string fails = "";
+                        foreach (var pk in picks)
+                        {
+                            var x = SlApi.TeamDecide(pk.Key, pk.Value);
+                            if (x.ContainsKey("ok") && Convert.ToBoolean(x["ok"])) continue;
+                            string e = x.ContainsKey("error") ? Convert.ToString(x["error"]) : "";
+                            fails += "\n" + (e == "team_full" ? "团队人数已满" : e == "already_in_team" ? "对方已经在别的团队里了" : e == "no_request" ? "这条申请已经处理过了" : e);
+                        }
+                        BeginInvoke((Action)delegate
+                        {
+                            if (fails.Length > 0) MessageBox.Show("有申请没处理成功：" + fails, "renletor");
+                            RefreshMemberCount();
+                        });
+                    });
+                });
+            });
         }
 
         void DoInvite()
@@ -930,6 +979,7 @@ namespace GarviVo
 
         void ShowCreateDialog()
         { using (var dlg=new CreateTeamDialog()) { if (dlg.ShowDialog(this)==DialogResult.OK) { RefreshMe();
+              MessageBox.Show("申请已提交，等待老板确认收款后开通。", "renletor");
               } } }
 
 
@@ -947,12 +997,13 @@ namespace GarviVo
             if (pTeam == null || lblTName == null) return;
             bool has = AppSession.Team.Length > 0;
             bool owner = AppSession.Role=="owner" || AppSession.Role=="admin";
-            tmList.Visible = has; btnTInvite.Visible = has && owner;
+            tmList.Visible = has; btnTInvite.Visible = has && owner; btnTReq.Visible = has && owner;
             if (has) RefreshMemberCount();
             if (!has)
             {
                 lblTName.Text = "还没有加入团队";
                 lblTTip.Text = "创建自己的团队，或用邀请码加入别人的团队";
+                lblTCount.Text = "";
                 btnTEnter.Visible = false;
                 btnTAction.Text = "创建团队";
                 // Without a team, the create and join buttons (140 + 12 + 140 = 292) are centred:
@@ -1837,14 +1888,15 @@ public void ShowKicked()
             ShellForm shellf = Program.shellForm;
             // Program.shellForm is checked first and this form's own shell field second. Either
             // one counts as an open workbench only if it is not disposed. The answer decides which
-            // confirmation text is shown and whether a workbench is closed after Yes.
+            // confirmation text is shown and whether a workbench is closed after Yes. A close
+            // that is already exiting (a confirmed logout) is not asked again.
             if (shellf==null || shellf.IsDisposed) shellf = (shell!=null && !shell.IsDisposed) ? shell : null;
-            if (shellf != null)
+            if (shellf != null && !Program.exiting)
             {
                 if (MessageBox.Show("关闭账号页会一起退出登录，并关闭工作台。\n确定吗？", "renletor", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 { e.Cancel = true; return; }
             }
-            else
+            else if (!Program.exiting)
             {
                 if (MessageBox.Show("确定关闭账号页并退出登录？", "renletor", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 { e.Cancel = true; return; }
@@ -1951,7 +2003,7 @@ public void ShowKicked()
                 if (lblName != null) lblName.Text = AppSession.Name;
                 if (lblRole != null) lblRole.Text = AppSession.Role == "owner" ? "平台管理员" : "普通用户";
                 if (lblStatus != null) lblStatus.Text = "正常";
-                if (lblTeamRole != null) lblTeamRole.Text = AppSession.Team.Length > 0 ? "创建者" : "（未加入）";
+                if (lblTeamRole != null) lblTeamRole.Text = AppSession.Team.Length > 0 ? (AppSession.Role == "owner" || AppSession.Role == "admin" ? "创建者" : "成员") : "（未加入）";
                 if (lblRoleBadge != null) lblRoleBadge.Visible = AppSession.Role == "owner";
                 if (lblTeam != null) lblTeam.Text = AppSession.TeamName.Length > 0 ? AppSession.TeamName : "（未加入）";
                 if (lblEmail != null) lblEmail.Text = AppSession.Email.Length > 0 ? AppSession.Email : "（未绑定）";
@@ -2080,7 +2132,7 @@ public void ShowKicked()
                     if (lblRole != null) lblRole.Text = AppSession.Role == "owner" ? "平台管理员" : "普通用户";
                     if (lblStatus != null) lblStatus.Text = "正常";
                     if (lblTeam != null) lblTeam.Text = AppSession.TeamName.Length > 0 ? AppSession.TeamName : "（未加入）";
-                    if (lblTeamRole != null) lblTeamRole.Text = AppSession.TeamName.Length > 0 ? "创建者" : "（未加入）";
+                    if (lblTeamRole != null) lblTeamRole.Text = AppSession.TeamName.Length > 0 ? (AppSession.Role == "owner" || AppSession.Role == "admin" ? "创建者" : "成员") : "（未加入）";
                     if (lblPerms != null) lblPerms.Text = "";
                     if (lblEmail != null) lblEmail.Text = AppSession.Email.Length > 0 ? AppSession.Email : "（未绑定）";
                     if (bJoin != null) bJoin.Text = AppSession.Team.Length > 0 ? "退出团队" : "加入团队";
@@ -2225,7 +2277,7 @@ public void ShowKicked()
                         if (v.ContainsKey("ok") && Convert.ToBoolean(v["ok"]) && v.ContainsKey("latest"))
                         {
                             string latest = Convert.ToString(v["latest"]);
-                            string cur = "1.0.0"; // 客户端当前版本
+                            string cur = Program.AppVersion; // 客户端当前版本
                             // The strings are compared for equality. Any difference counts as a
                             // newer version, not only a higher number.
                             if (latest != cur)

@@ -34,8 +34,9 @@ public class OwnerPanelForm : Form {
         var top = new Panel { Location = new Point(0, 0), Size = new Size(ClientSize.Width, 62), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, BackColor = Ui.Deep };
         var lt = new Label { Text = "笙林管理器", ForeColor = Ui.Cream, Font = new Font("Microsoft YaHei", 14f, FontStyle.Bold), AutoSize = true, Location = new Point(20, 10) };
         lblTop = new Label { Text = "加载中…", ForeColor = Color.FromArgb(160, 190, 172), Font = new Font("Microsoft YaHei", 8.5f), AutoSize = true, Location = new Point(22, 38) };
+        lblStats = new Label { Text = "", ForeColor = Ui.Cream, Font = new Font("Microsoft YaHei", 10f), AutoSize = true, Location = new Point(200, 18), BackColor = Color.Transparent };
         lt.BackColor = Color.Transparent; lblTop.BackColor = Color.Transparent;
-        top.Controls.Add(lt); top.Controls.Add(lblTop);
+        top.Controls.Add(lt); top.Controls.Add(lblTop); top.Controls.Add(lblStats);
         Controls.Add(top);
 
         var bar = new Panel { Location = new Point(0, 62), Size = new Size(ClientSize.Width, 46), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
@@ -225,7 +226,6 @@ public class OwnerPanelForm : Form {
                     + Convert.ToString(r["online"]) + " 人在线 · 待审 " + Convert.ToString(r["pendingTeams"])
                     + " · 公告 " + Convert.ToString(r["anns"]) + " 条";
                 if (this.lblStats != null) this.lblStats.Text = s;
-                lblTop.Text = s;
             }));
         });
     }
@@ -279,8 +279,7 @@ public class OwnerPanelForm : Form {
                 FillTeamsAll(teams);
                 FillUsers(users);
                 FillAudit(audit);
-                // LoadStats also writes lblTop, so whichever callback finishes last decides what
-                // the header shows.
+                // The stats line has its own label (LoadStats), so this one only tells the time.
                 lblTop.Text = "已刷新 " + DateTime.Now.ToString("HH:mm:ss");
             }));
         });

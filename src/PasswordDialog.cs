@@ -197,7 +197,7 @@ namespace GarviVo
                         if (err == "bad_old") display = "旧密码不对";
                         else if (err == "weak_pass") display = "新密码太弱（至少 8 位，含字母和数字）";
                         else if (err == "code_expired") display = "验证码已过期，重新发送";
-                        else if (err == "code_wrong") display = "验证码不对";
+                        else if (err == "bad_code") display = "验证码不对";
                         lblTip.ForeColor = Color.FromArgb(176, 58, 46);
                         lblTip.Text = "修改失败：" + display;
                     }

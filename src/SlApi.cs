@@ -510,13 +510,12 @@ namespace GarviVo
             {
                 Token = d.ContainsKey("token") ? Convert.ToString(d["token"]) : "";
                 User  = d.ContainsKey("user")  ? Convert.ToString(d["user"])  : user;
-                // The order is session fill, session save, then auth.txt and auth-user.txt. Both
-                // files get the name as typed, while User takes the server's "user" value when it
-                // is present.
+                // The order is session fill, session save, then auth.txt. It gets the name as
+                // typed, while User takes the server's "user" value when it is present. Whether
+                // auth-user.txt remembers the account is the login form's 记住账号 box.
                 AppSession.FillFrom(d);
                 AppSession.Save();
                 SaveAuth(user, Token);
-                SaveLastUser(user);
             }
             return d;
         }

@@ -115,9 +115,9 @@ namespace GarviVo {
           bool ok = r.ContainsKey("ok") && Convert.ToBoolean(r["ok"]);
           if (ok) {
             LoggedUser = AppSession.User;
-            // Only the password login path remembers the account. The register path sets
-            // LoggedUser without saving it.
-            if (chkRemember.Checked) SlApi.SaveLastUser(AppSession.User);
+            // Only the password login path remembers the account; unticked, it forgets it. The
+            // register path sets LoggedUser without saving it.
+            SlApi.SaveLastUser(chkRemember.Checked ? AppSession.User : "");
             AfterLogin();
           } else {
             lblMsg.ForeColor = Color.FromArgb(190, 80, 60);

@@ -112,6 +112,28 @@ namespace GarviVo.Tests
             }
         }
 
+        // 「记住账号」一个人说了算：勾着下次自动填这个账号，不勾就连以前记住的也不填
+        [Fact]
+        public void RememberBoxAloneDecidesTheAccountFilledNextTime()
+        {
+            using (SlApiStand.Start("--user", "r:Passw0rd1:团队R"))
+            {
+                foreach (bool keep in new[] { true, false })
+                {
+                    using (var f = new LoginForm())
+                    {
+                        f.Show();
+                        var t = All<TextBox>(f);
+                        t[0].Text = "r"; t[1].Text = "Passw0rd1";
+                        All<CheckBox>(f).First(c => c.Text.StartsWith("记住账号")).Checked = keep;
+                        Btn(f, "登录").PerformClick();
+                        Assert.True(Pump(() => f.DialogResult == DialogResult.OK));
+                    }
+                    using (var g = new LoginForm()) Assert.Equal(keep ? "r" : "", All<TextBox>(g)[0].Text);
+                }
+            }
+        }
+
         // 邮箱没验证的账号登录 → 弹验证码框，验证通过后自动再登录一次
         [Fact]
         public void UnverifiedLoginOpensTheCodeFormThenLogsInAgain()
