@@ -1070,6 +1070,8 @@ namespace GarviVo
 
             // 快手进程的状态轮询：显示“正在运行/退出了”
             kefuTimer = new System.Windows.Forms.Timer(); kefuTimer.Interval = 3000; kefuTimer.Tick += delegate { try { RefreshKefuState(); } catch { } }; kefuTimer.Start();
+            // 窗口没了轮询跟着停：每次都要按名字列一遍进程，留下来会一直占着 UI 线程
+            Disposed += delegate { try { kefuTimer.Stop(); kefuTimer.Dispose(); } catch { } };
         }
 
         /// <summary>

@@ -381,8 +381,7 @@ namespace GarviVo
             term.FormClosed += delegate { try { hud.Close(); } catch { } };
             term.Show(this);
             hud.ShowTop(this);
-            // 小窗的停止/暂停与面板按钮走同一套状态
-            // 小窗点停止 = 点面板自己的停止（按钮变「继续」）；小窗自己会记一行，面板的 OnStop 就不再记
+            // 小窗的停止/暂停与面板按钮走同一套状态：小窗点停止 = 点面板的停止（按钮变「继续」），那一行小窗自己记
             bool hudStop = false;
             hud.OnStop += delegate { if (p.StopRequested) return; hudStop = true; p.Controls.OfType<Button>().First(b => b.Text == "停止").PerformClick(); hudStop = false; };
             hud.OnPauseToggle += delegate { p.Paused = hud.Paused; };
