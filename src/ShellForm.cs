@@ -381,10 +381,11 @@ namespace GarviVo
             term.FormClosed += delegate { try { hud.Close(); } catch { } };
             term.Show(this);
             hud.ShowTop(this);
-            // 小窗的停止/暂停与面板按钮走同一套状态：小窗点停止 = 点面板的停止（按钮变「继续」），那一行小窗自己记
+            // 小窗的停止/暂停与面板按钮走同一套状态：小窗点停止/暂停 = 点面板的同一个按钮（按钮文字、面板日志跟着变），停止那一行小窗自己记
             bool hudStop = false;
             hud.OnStop += delegate { if (p.StopRequested) return; hudStop = true; p.Controls.OfType<Button>().First(b => b.Text == "停止").PerformClick(); hudStop = false; };
-            hud.OnPauseToggle += delegate { p.Paused = hud.Paused; };
+            // 暂停键排在停止键前面：停止中两个都写「继续」时先找到的是暂停键
+            hud.OnPauseToggle += delegate { if (p.Paused != hud.Paused) p.Controls.OfType<Button>().First(b => b.Text == (hud.Paused ? "暂停" : "继续")).PerformClick(); };
             p.OnStop += delegate { if (!hudStop) hud.Append("已请求停止…", 1); };
             p.OnResume += delegate { hud.Append("已恢复继续", 1); };
             p.ResetRun();

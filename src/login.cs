@@ -148,6 +148,8 @@ namespace GarviVo {
     /// form stays open and DialogResult is not set until the user joins one in the account center.
     /// </summary>
     private void AfterLogin() {
+      // 新登录：上一次「退出登录」留下的正在退出标记作废，不然新账号窗口关闭时不再询问
+      Program.exiting = false;
       if (AppSession.MustChangePass) {
         using (ChangePassForm cp = new ChangePassForm()) { cp.ShowDialog(this); }
       }

@@ -142,20 +142,35 @@ namespace GarviVo.Tests
             {
                 MailOn();
                 string user = Convert.ToString(SlApi.Signup2("小王", "abc12345", "wang@example.com")["user"]);
-                string logged = "";
+                string logged = "", again = "";
+                int asked = 0;
+                Func<bool> shut = () => !Application.OpenForms.OfType<AccountCenterForm>().Any();
                 using (var f = new LoginForm())
-                using (OnDialog<VerifyCodeForm>(d => { All<TextBox>(d)[0].Text = s.LastCode("wang@example.com"); Btn(d, "验证").PerformClick(); }))
-                using (OnDialog<AccountCenterForm>(d => { logged = f.LoggedUser; d.Close(); }))
-                using (OnDialog<Form>(m => Btn(m, "Yes").PerformClick(), m => m.GetType().Name == "MessageBoxForm"))
                 {
-                    f.Show();
-                    var t = All<TextBox>(f);
-                    t[0].Text = user; t[1].Text = "abc12345";
-                    Btn(f, "登录").PerformClick();
-                    Assert.True(Pump(() => logged.Length > 0));
+                    // 没团队：账号窗口是登录窗口的对话框。「退出登录」确认一次就关，回到登录窗口
+                    using (OnDialog<VerifyCodeForm>(d => { All<TextBox>(d)[0].Text = s.LastCode("wang@example.com"); Btn(d, "验证").PerformClick(); }))
+                    using (OnDialog<AccountCenterForm>(d => { logged = f.LoggedUser; Btn(d, "退出登录").PerformClick(); }))
+                    using (OnDialog<ConfirmDialog>(d => Btn(d, "确定").PerformClick()))
+                    using (OnDialog<Form>(m => { asked++; Btn(m, "Yes").PerformClick(); }, m => m.GetType().Name == "MessageBoxForm"))
+                    {
+                        f.Show();
+                        var t = All<TextBox>(f);
+                        t[0].Text = user; t[1].Text = "abc12345";
+                        Btn(f, "登录").PerformClick();
+                        Assert.True(Pump(() => logged.Length > 0 && shut()));
+                    }
+                    Assert.Equal(0, asked);
+                    // 同一个登录窗口再登录：新账号窗口关闭时照样问一次
+                    using (OnDialog<AccountCenterForm>(d => { again = f.LoggedUser; d.Close(); }))
+                    using (OnDialog<Form>(m => { asked++; Btn(m, "Yes").PerformClick(); }, m => m.GetType().Name == "MessageBoxForm"))
+                    {
+                        Btn(f, "登录").PerformClick();
+                        Assert.True(Pump(() => again.Length > 0 && shut(), 20000));
+                    }
                 }
                 Program.exiting = false;
                 Assert.Equal(user, logged);
+                Assert.Equal(1, asked);
             }
         }
     }

@@ -31,11 +31,16 @@ namespace GarviVo.Tests
                 f.Show();
                 PromoTerminal term = null;
                 Assert.True(Pump(() => (term = Application.OpenForms.OfType<PromoTerminal>().FirstOrDefault()) != null && term.Promo.IsWaitingUser, 90000));
-                // 小窗的「停止」和面板自己的一样：面板按钮变「继续」，点它接着跑
-                Btn(Application.OpenForms.OfType<PromoHud2>().Single(), "停止").PerformClick();
+                // 小窗的「停止」「暂停」和面板自己的一样：面板按钮变「继续」、面板日志记一行，点它接着跑
+                var hud = Application.OpenForms.OfType<PromoHud2>().Single();
+                Btn(hud, "停止").PerformClick();
                 Assert.True(term.Promo.StopRequested);
                 Btn(term, "继续").PerformClick();
                 Assert.False(term.Promo.StopRequested);
+                Btn(hud, "暂停").PerformClick();
+                Assert.True(term.Promo.Paused && All<RichTextBox>(term)[0].Text.Contains("已暂停"));
+                Btn(term, "继续").PerformClick();
+                Assert.False(term.Promo.Paused);
                 // 店B 没登录：人在它的标签里登录后点「重来」，这家重跑
                 Assert.True(SellerStand.SignIn(f.FindTab("店B"), "店B", "b1"));
                 Btn(term, "重来").PerformClick();
@@ -47,7 +52,6 @@ namespace GarviVo.Tests
                 var a = site.Promos("店A");
                 Assert.Equal(new object[] { true, 990, null }, new[] { a[0]["in"], a[0]["promo"], a[2].ContainsKey("in") ? a[2]["in"] : null });
                 Assert.Equal(450, site.Promos("店B")[0]["promo"]);
-                var hud = Application.OpenForms.OfType<PromoHud2>().Single();
                 Assert.Contains(All<Label>(hud), l => l.Text == "勾选 2   改价 2   失败 1   重试 2");
                 Assert.Contains("共 3 家：报完 2，跳过 1；勾选 2，改价 2，失败 1，重试 2", All<RichTextBox>(term)[0].Text);
             }
