@@ -127,7 +127,7 @@ namespace GarviVo
              // The rounded square is four 90° arcs of radius 8 at the corners. CloseFigure joins
              // them with straight edges.
              using (var gp = new GraphicsPath()) { int q = 8, x2 = nlogoImg.Width - 1, y2 = nlogoImg.Height - 1; gp.AddArc(0, 0, q * 2, q * 2, 180, 90); gp.AddArc(x2 - q * 2, 0, q * 2, q * 2, 270, 90); gp.AddArc(x2 - q * 2, y2 - q * 2, q * 2, q * 2, 0, 90); gp.AddArc(0, y2 - q * 2, q * 2, q * 2, 90, 90); gp.CloseFigure(); using (var br = new SolidBrush(Color.FromArgb(20, 51, 38))) g.FillPath(br, gp); }
-             TextRenderer.DrawText(g, "笙", new Font("Microsoft YaHei", 11, FontStyle.Bold), nlogoImg.ClientRectangle, Color.FromArgb(242, 231, 201), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); };
+             using (var lf = new Font("Microsoft YaHei", 11, FontStyle.Bold)) TextRenderer.DrawText(g, "笙", lf, nlogoImg.ClientRectangle, Color.FromArgb(242, 231, 201), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); };
             nav.Controls.Add(nlogoImg);
             Label glogo = new Label();
             glogo.Text = "笙"; glogo.ForeColor = Color.FromArgb(242, 231, 201);
@@ -2057,7 +2057,9 @@ public void ShowKicked()
                         if (b == null || b.Length < 50) return;
                         using (MemoryStream ms = new MemoryStream(b))
                         {
-                            Image img = Image.FromStream(ms);
+                            // A copy is drawn later on the UI thread: an image read from a stream
+                            // needs that stream, and this one is closed by then.
+                            Image img; using (Image raw = Image.FromStream(ms)) img = new Bitmap(raw);
                             BeginInvoke((Action)delegate
                             {
                                 try
@@ -2272,7 +2274,7 @@ public void ShowKicked()
                 var v = SlApi.PostJson("/version/current", new Dictionary<string, object>());
                 BeginInvoke((Action)delegate
                 {
-                    // 找到主页里的版本提示
+                    // 找到左栏里的版本提示
                     foreach (Control c in nav.Controls)
                     {
                         if (c.Name != "lblVer") continue;

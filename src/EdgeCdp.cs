@@ -110,18 +110,19 @@ namespace GarviVo
                     byte[] data = Encoding.UTF8.GetBytes(msg);
                     ws.SendAsync(new ArraySegment<byte>(data), System.Net.WebSockets.WebSocketMessageType.Text, true, cts.Token).Wait(5000);
                     // Frames are accumulated until EndOfMessage. Past 1 MiB the loop stops, and
-                    // the truncated JSON fails to parse, which yields "".
+                    // the truncated JSON fails to parse, which yields "". The bytes are decoded
+                    // once at the end, so a character split between frames stays whole.
                     var buf = new byte[1 << 20];
-                    var sb = new StringBuilder();
+                    var ms = new MemoryStream();
                     while (true)
                     {
                         var res = ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token).Result;
-                        sb.Append(Encoding.UTF8.GetString(buf, 0, res.Count));
+                        ms.Write(buf, 0, res.Count);
                         if (res.EndOfMessage) break;
-                        if (sb.Length > (1 << 20)) break;
+                        if (ms.Length > (1 << 20)) break;
                     }
                     ws.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None).Wait(2000);
-                    string raw = sb.ToString();
+                    string raw = Encoding.UTF8.GetString(ms.ToArray());
                     var js = new JavaScriptSerializer();
                     // Only one request was sent on this socket, so the first message read is taken
                     // as its reply.
@@ -163,8 +164,8 @@ namespace GarviVo
         /// </summary>
         private int nextId = 1;
         /// <summary>
-        /// One token for the whole session. The shown code never cancels it, so each receive waits
-        /// until a message arrives.
+        /// One token for the whole session. Send cancels it when a reply takes longer than its
+        /// wait; that aborts the socket, so every later call on this session returns "".
         /// </summary>
         private CancellationTokenSource cts = new CancellationTokenSource();
 
@@ -180,10 +181,11 @@ namespace GarviVo
             catch (Exception ex) { Program.Log("[CDP] 连接失败: " + ex.Message); return false; }
         }
 
-        public string Send(string method, string paramsJson)
+        public string Send(string method, string paramsJson, int waitMs = 30000)
         {
             try
             {
+                cts.CancelAfter(waitMs);
                 int id = nextId++;
                 // method is inserted unescaped. paramsJson must already be a JSON object; null
                 // leaves "params" out.
@@ -198,16 +200,17 @@ namespace GarviVo
                 // among them, resp stays empty and the method ends up returning "".
                 for (int k = 0; k < 50; k++)
                 {
+                    // The whole message is read, however large (a screenshot can pass 1 MiB),
+                    // and decoded once, so a character split between frames stays whole.
                     var buf = new byte[1 << 20];
-                    var sb = new StringBuilder();
+                    var ms = new MemoryStream();
                     while (true)
                     {
                         var res = ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token).Result;
-                        sb.Append(Encoding.UTF8.GetString(buf, 0, res.Count));
+                        ms.Write(buf, 0, res.Count);
                         if (res.EndOfMessage) break;
-                        if (sb.Length > (1 << 20)) break;
                     }
-                    string line = sb.ToString();
+                    string line = Encoding.UTF8.GetString(ms.ToArray());
                     try
                     {
                         var d = js.Deserialize<Dictionary<string, object>>(line);
@@ -220,6 +223,7 @@ namespace GarviVo
                     }
                     catch { }
                 }
+                cts.CancelAfter(Timeout.Infinite);
                 var html = new JavaScriptSerializer();
                 var r = html.Deserialize<Dictionary<string, object>>(resp);
                 // Rewraps the reply as only {"error":…} or {"result":…}, dropping the id.
@@ -235,7 +239,8 @@ namespace GarviVo
             var js = new JavaScriptSerializer();
             // timeoutMs is in milliseconds here; the static Eval takes seconds.
             string p = "{\"expression\":" + js.Serialize(expression) + ",\"awaitPromise\":true,\"returnByValue\":true,\"timeout\":" + timeoutMs + "}";
-            string raw = Send("Runtime.evaluate", p);
+            // A promise that never settles gets no reply: the wait ends 10 s after timeoutMs.
+            string raw = Send("Runtime.evaluate", p, timeoutMs + 10000);
             try
             {
                 var d = js.Deserialize<Dictionary<string, object>>(raw);

@@ -133,6 +133,7 @@ namespace GarviVo
                 var dst = Path.Combine(baseDir, name);
                 // The width is capped at 900 px and the height scales with it. For example,
                 // 1800×1200 becomes 900×600, while 640×480 is kept as is.
+                using (img)
                 using (Bitmap bmp = new Bitmap(img))
                 using (Bitmap thumb = new Bitmap(bmp, new Size(Math.Min(900, bmp.Width), bmp.Width > 900 ? (int)(bmp.Height * (900.0 / bmp.Width)) : bmp.Height)))
                 {

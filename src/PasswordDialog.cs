@@ -91,8 +91,8 @@ namespace GarviVo
         }
 
         /// <summary>
-        /// Places the caption label 20 px above the box. Only the box is returned, so a caller can
-        /// move the box but not its caption.
+        /// Places the caption label 20 px above the box. Only the box is returned; its Tag holds
+        /// the caption, so ApplyMode can move or hide the caption with it.
         /// </summary>
         private TextBox MiniBox(int x, int y, int w, string tip, bool pwd)
         {
@@ -102,6 +102,7 @@ namespace GarviVo
             TextBox t = new TextBox(); t.Location = new Point(x, y); t.Size = new Size(w, 26);
             t.BorderStyle = BorderStyle.FixedSingle;
             if (pwd) t.UseSystemPasswordChar = true;
+            t.Tag = l;
             Controls.Add(t);
             return t;
         }
@@ -116,6 +117,9 @@ namespace GarviVo
             tOld.Visible = oldMode;
             tNew.Top = oldMode ? 148 : 196;
             tNew2.Top = oldMode ? 208 : 256;
+            ((Label)tOld.Tag).Visible = oldMode;
+            ((Label)tNew.Tag).Top = tNew.Top - 20;
+            ((Label)tNew2.Tag).Top = tNew2.Top - 20;
             lblMail.Visible = !oldMode;
             btnSend.Visible = !oldMode;
             tCode.Visible = !oldMode;

@@ -43,7 +43,7 @@ namespace GarviVo
                     // Each completed navigation starts a one-shot 260 ms timer that disposes
                     // itself and then shows the form.
                     wv.CoreWebView2.NavigationCompleted += (ss, cc) => { var t=new Timer(); t.Interval=260; t.Tick+=(s2,ee2)=>{ t.Stop(); t.Dispose(); try{Opacity=1;}catch{} }; t.Start(); };
-                } catch(Exception ex) { Program.Log("[利润窗口] 打开失败: "+ex.Message); }
+                } catch(Exception ex) { Program.Log("[利润窗口] 打开失败: "+ex.Message); try{Opacity=1;}catch{} }
             };
             // Set last so the form first appears fully transparent. It becomes visible only after
             // content loads.

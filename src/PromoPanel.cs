@@ -226,7 +226,10 @@ namespace GarviVo
                     shotPath=path;
                     // Copy into a new Bitmap and dispose the source so the screenshot file is not
                     // left locked by Image.FromFile.
+                    // The previous screenshot's copy is disposed once replaced.
+                    Image old=shot.Image;
                     using(Image src=Image.FromFile(path)) shot.Image=new Bitmap(src);
+                    if(old!=null) old.Dispose();
                     shot.Visible=true; shot.BringToFront();
                     lblShotHint.Text=(caption==null?"":caption)+"　（点图看大图）";
                     lblShotHint.Visible=true; lblShotHint.BringToFront();

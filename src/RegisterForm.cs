@@ -139,6 +139,8 @@ namespace GarviVo
             // Disabling the button stops a second request while this one is pending, because
             // codeWait is still 0 until the reply comes back.
             btn.Enabled = false; btn.Text = "发送中…"; msg.ForeColor = Color.FromArgb(31, 107, 74); msg.Text = "正在发送验证码…";
+            // 账号按这次的密码建：从发码起密码框锁住，发送失败且还没分到账号才解开
+            tPass.ReadOnly = tPass2.ReadOnly = true;
             // Values are read here on the UI thread, because the task below must not touch
             // controls.
             string nm = tName.Text.Trim(), pw = tPass.Text, em = NormalizeEmail(tEmail.Text);
@@ -156,6 +158,7 @@ namespace GarviVo
                 this.BeginInvoke((Action)delegate {
                     btn.Enabled = true;
                     if (!okk) {
+                        tPass.ReadOnly = tPass2.ReadOnly = assigned.Length > 0;
                         btn.Text = "获取验证码";
                         msg.ForeColor = Color.FromArgb(176, 58, 46);
                         if (e2 == "name_taken") msg.Text = "这个用户名称已经有人用了，换一个";
@@ -213,7 +216,8 @@ namespace GarviVo
                     });
                     return;
                 }
-                // Runs only after the code is verified, using the password currently in the box.
+                // Runs only after the code is verified, using the password in the box, which is
+                // locked to the one the account was created with.
                 Dictionary<string, object> lg = SlApi.LoginV2(acc, pw);
                 bool lok = lg.ContainsKey("ok") && Convert.ToBoolean(lg["ok"]);
                 this.BeginInvoke((Action)delegate {

@@ -238,7 +238,7 @@ namespace GarviVo {
           // Lowercased first, so paths differing only in case hash the same.
           byte[] h = md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(path.ToLowerInvariant()));
           System.Text.StringBuilder sb = new System.Text.StringBuilder();
-          foreach (byte b in h) sb.Append((char)('a' + (b % 16)));
+          foreach (byte b in h) sb.Append((char)('a' + (b >> 4))).Append((char)('a' + (b % 16)));
           return sb.ToString(0, 32);
         }
       } catch { return ""; }
@@ -376,7 +376,12 @@ namespace GarviVo {
         // manifest may be at the root or one level down.
         System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, tmp);
         string from2 = FindManifestDir(tmp);
-        if (from2 == null) { err = "压缩包里没有 manifest.json"; return null; }
+        if (from2 == null) {
+          err = "压缩包里没有 manifest.json";
+          try { if (tmpZip != null) File.Delete(tmpZip); } catch { }
+          try { Directory.Delete(tmp, true); } catch { }
+          return null;
+        }
         string name2 = Path.GetFileNameWithoutExtension(path);
         string to2 = UniqueDir(name2);
         CopyDir(from2, to2);

@@ -89,6 +89,45 @@ namespace GarviVo.Tests
             }
         }
 
+        // 发码时账号按当时的密码建好：密码框从此锁住，填对验证码就用它登录
+        [Fact]
+        public void RegisterLocksThePasswordOnceTheCodeIsSentThenLogsIn()
+        {
+            using (var s = SlApiStand.Start())
+            using (var f = new RegisterForm())
+            {
+                MailOn();
+                f.Show();
+                var t = All<TextBox>(f);
+                t[0].Text = "小赵"; t[1].Text = t[2].Text = "abc12345"; t[3].Text = "zhao@example.com";
+                Btn(f, "获取验证码").PerformClick();
+                Assert.True(Pump(() => Shows(f, "验证码已发到邮箱，15 分钟内有效（没收到看垃圾箱）")));
+                Assert.True(t[1].ReadOnly && t[2].ReadOnly);
+                t[4].Text = s.LastCode("zhao@example.com");
+                using (OnDialog<ConfirmDialog>(d => Btn(d, "确定").PerformClick()))
+                {
+                    Btn(f, "完成注册").PerformClick();
+                    Assert.True(Pump(() => f.DialogResult == DialogResult.OK));
+                }
+                As(f.LoggedUser, "abc12345");
+            }
+        }
+
+        // 改用邮箱验证码：旧密码的说明藏起来，两行新密码的说明跟着框下移
+        [Fact]
+        public void PasswordDialogCaptionsFollowTheBoxesInMailMode()
+        {
+            using (var f = new PasswordDialog())
+            {
+                f.Show();
+                All<RadioButton>(f)[1].Checked = true;
+                Func<string, Label> cap = text => All<Label>(f).Single(l => l.Text == text);
+                Assert.False(cap("旧密码").Visible);
+                Assert.Equal(176, cap("新密码（至少 8 位，含字母和数字）").Top);
+                Assert.Equal(236, cap("再输一次新密码").Top);
+            }
+        }
+
         // 公告 + 通知都带未读点列出来，看过的在服务端标成已读
         [Fact]
         public void MsgPopupListsUnreadAndMarksThemRead()

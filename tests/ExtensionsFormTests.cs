@@ -36,6 +36,7 @@ namespace GarviVo.Tests
                 f.ImportPath(dir); f.ImportPath(zip); f.ImportPath(crx);
                 var on = Extensions.LoadEnabled();
                 Assert.Equal(new[] { "demo", "pack", "signed" }, on.Select(Path.GetFileName));
+                Assert.All(on, p => Assert.Matches("^[a-p]{32}$", Extensions.Parse(p, true).Id));
                 Assert.Equal(3, All<SwitchBox>(f).Count(s => s.Checked));
                 Assert.Contains(All<System.Windows.Forms.Label>(f), l => l.Text == "权限 2 项 · 已启用");
 

@@ -145,6 +145,13 @@ namespace GarviVo.Tests
                 Assert.Contains("[CDP] 启动 Edge → ok", Log());
                 Assert.Contains("[CDP] Eval → 127.0.0.1", Log());
                 using (var img = Image.FromFile(png)) Assert.Equal(1280, img.Width);
+                // 永不落定的 promise：过了时限就放弃，不把调用的线程一直挂住
+                using (var c = new CdpSession())
+                {
+                    Assert.True(c.Open(EdgeCdp.FindTarget(Program.OzonHost)));
+                    var never = System.Threading.Tasks.Task.Run(() => c.Eval("new Promise(function () {})", 1000));
+                    Assert.True(never.Wait(30000) && never.Result == "");
+                }
             }
             finally
             {
