@@ -295,7 +295,7 @@ namespace GarviVo
             Label td = new Label(); td.Text = "账号 · 团队 · 消息"; td.Font = new Font("Microsoft YaHei", 8.5f); td.ForeColor = Color.FromArgb(152, 164, 157); td.AutoSize = true; td.Location = new Point(96, 19); td.BackColor = Color.White; top.Controls.Add(td);
             // 右上：头像按钮（隐藏）+ 信箱
             RoundAvatar hAv = new RoundAvatar();
-            hAv.Text1 = AppSession.Name.Length > 0 ? AppSession.Name.Substring(0, 1) : "笙";
+            hAv.Initial = AppSession.Name.Length > 0 ? AppSession.Name.Substring(0, 1) : "笙";
             hAv.Size = new Size(40, 40);
             hAv.Anchor = AnchorStyles.Top | AnchorStyles.Right; hAv.Location = new Point(body.ClientSize.Width - 58, 10); hAv.Visible = false; top.Controls.Add(hAv);
 
@@ -323,7 +323,7 @@ namespace GarviVo
             // 统一头像：放在问候语后面（圆形）
             RoundAvatar helloAv = new RoundAvatar();
             helloAv.Name = "helloAv";
-            helloAv.Text1 = ""; // 没图就不显示字母
+            helloAv.Initial = ""; // 没图就不显示字母
             helloAv.Size = new Size(40, 40);
             helloAv.Location = new Point(150, 62);
             helloAv.BackColor = Color.FromArgb(242, 244, 241);
@@ -945,7 +945,7 @@ namespace GarviVo
                                 bool online = m.ContainsKey("online") && Convert.ToString(m["online"]) == "online";
                                 RoundAvatar av = new RoundAvatar();
                                 av.Size = new Size(26, 26); av.Location = new Point(12, my);
-                                av.Text1 = nm.Length > 0 ? nm.Substring(0,1) : "笙";
+                                av.Initial = nm.Length > 0 ? nm.Substring(0,1) : "笙";
                                 tmList.Controls.Add(av);
                                 Label ln = new Label();
                                 ln.Text = nm.Length > 0 ? nm : user;
@@ -1718,7 +1718,7 @@ namespace GarviVo
                             // once it is within 0.6 px. Example: from 90 to 134 the gap shrinks by
                             // a factor of 0.72 per tick: 44 → 31.7 → 22.8 … It falls under 0.6
                             // after 14 ticks, about 210 ms at 15 ms each.
-                            int shift = (int)Math.Round(pillY);
+                            int oldY = (int)Math.Round(pillY);
                             float d = pillTarget - pillY;
                             if (Math.Abs(d) < 0.6f) { pillY = pillTarget; pillTimer.Stop(); }
                             else pillY += d * 0.28f;
@@ -1726,7 +1726,7 @@ namespace GarviVo
                             // Only the strip between the old and new pill positions is repainted,
                             // padded by PillH + 6. Child buttons that overlap that strip are
                             // invalidated too, because they draw the pill behind their own text.
-                            int shift2=(int)Math.Round(pillY); if (nav!=null) { Rectangle inv=new Rectangle(0, Math.Min(shift,shift2)-2, nav.ClientSize.Width, Math.Abs(shift2-shift)+NavButton.PillH+6); nav.Invalidate(inv,false); foreach (Control c in nav.Controls) { if (c.Visible && inv.IntersectsWith(c.Bounds)) c.Invalidate(); } }
+                            int newY=(int)Math.Round(pillY); if (nav!=null) { Rectangle inv=new Rectangle(0, Math.Min(oldY,newY)-2, nav.ClientSize.Width, Math.Abs(newY-oldY)+NavButton.PillH+6); nav.Invalidate(inv,false); foreach (Control c in nav.Controls) { if (c.Visible && inv.IntersectsWith(c.Bounds)) c.Invalidate(); } }
                         }
                         catch { }
                     };
@@ -1910,7 +1910,7 @@ public void ShowKicked()
             // before the workbench is closed.
             Program.exiting = true; // 先标记正在退出
             // 关账号页也把笙林拉起来的快手进程一起退
-            try { if (launchedKefuPid > 0) { Process kp2 = Process.GetProcessById(launchedKefuPid); if (kp2 != null && !kp2.HasExited) kp2.Kill(); } } catch { }
+            try { if (launchedKefuPid > 0) { Process kp = Process.GetProcessById(launchedKefuPid); if (kp != null && !kp.HasExited) kp.Kill(); } } catch { }
             AppSession.Clear();
             SlApi.ClearAuth();
             try { if (shellf != null && !shellf.IsDisposed) shellf.Close(); } catch { }
@@ -1952,8 +1952,8 @@ public void ShowKicked()
                         AppSession.Team = "";
                         AppSession.TeamName = "";
                         AppSession.Save();
-                        var results2 = Controls.Find("btnDissolve", true);
-                        foreach (var c in results2) c.Visible = false;
+                        var dissolveRes = Controls.Find("btnDissolve", true);
+                        foreach (var c in dissolveRes) c.Visible = false;
                         MessageBox.Show("团队已解散。", "renletor");
                         RefreshMe();
                     }
@@ -2402,8 +2402,8 @@ public void ShowKicked()
             // test login blocks the window until it returns. A throw leaves login null, which
             // counts as a failed test.
             try { login = SlApi.LoginV2(user, newPass); } catch { }
-            bool ok2 = login != null && login.ContainsKey("ok") && Convert.ToBoolean(login["ok"]);
-            string err2 = (login != null && login.ContainsKey("error")) ? Convert.ToString(login["error"]) : "";
+            bool ok = login != null && login.ContainsKey("ok") && Convert.ToBoolean(login["ok"]);
+            string err = (login != null && login.ContainsKey("error")) ? Convert.ToString(login["error"]) : "";
             // 密码改了 → 退出登录，用户得重新用新密码登
             tNewPass.Text = ""; tNewPass2.Text = ""; tOldPass.Text = "";
             // After any successful password change the session is always ended, whether or not the
@@ -2412,14 +2412,14 @@ public void ShowKicked()
             Program.exiting = true;
             AppSession.Clear();
             SlApi.ClearAuth();
-            if (ok2)
+            if (ok)
             {
                 MessageBox.Show("密码已修改（" + how + "）。\n\n安全要求：所有已登录设备已退出，\n请用新密码重新登录。", "renletor");
                 DialogResult = DialogResult.Cancel; Close();
             }
             else
             {
-                MessageBox.Show("密码已改成新密码，但用它登录失败：\n" + (err2.Length > 0 ? err2 : "未知原因") + "\n\n请立刻联系管理员重置，不要反复尝试（会锁 10 分钟）。", "renletor");
+                MessageBox.Show("密码已改成新密码，但用它登录失败：\n" + (err.Length > 0 ? err : "未知原因") + "\n\n请立刻联系管理员重置，不要反复尝试（会锁 10 分钟）。", "renletor");
                 DialogResult = DialogResult.Cancel; Close();
             }
         }

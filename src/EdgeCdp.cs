@@ -224,11 +224,11 @@ namespace GarviVo
                     catch { }
                 }
                 cts.CancelAfter(Timeout.Infinite);
-                var html = new JavaScriptSerializer();
-                var r = html.Deserialize<Dictionary<string, object>>(resp);
+                var ser = new JavaScriptSerializer();
+                var r = ser.Deserialize<Dictionary<string, object>>(resp);
                 // Rewraps the reply as only {"error":…} or {"result":…}, dropping the id.
-                if (r.ContainsKey("error")) return "{\"error\":" + html.Serialize(r["error"]) + "}";
-                if (r.ContainsKey("result")) return "{\"result\":" + html.Serialize(r["result"]) + "}";
+                if (r.ContainsKey("error")) return "{\"error\":" + ser.Serialize(r["error"]) + "}";
+                if (r.ContainsKey("result")) return "{\"result\":" + ser.Serialize(r["result"]) + "}";
                 return resp;
             }
             catch (Exception ex) { Program.Log("[CDP] " + method + " 失败: " + ex.Message); return ""; }

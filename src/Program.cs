@@ -135,7 +135,7 @@ namespace GarviVo
                     }
                 }
                 if (extMode) {
-                    using (var watcher = new ExtensionsForm()) Application.Run(watcher);
+                    using (var ef = new ExtensionsForm()) Application.Run(ef);
                     return;
                 }
                 if (buyProbe.Length > 0 || buySyncStores.Length > 0) AppSession.Load();   // 探测 / 同步直接跑：用上次登录那个账号的目录和店铺画像

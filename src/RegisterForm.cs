@@ -44,19 +44,19 @@ namespace GarviVo
             };
             Controls.Add(card);
 
-            int right = 22, fieldX = 104, fieldW = 258;
-            Label l1 = Mini("用户名称", right, 26); card.Controls.Add(l1);
+            int labelX = 22, fieldX = 104, fieldW = 258;
+            Label l1 = Mini("用户名称", labelX, 26); card.Controls.Add(l1);
             tName = Ui.Txt(fieldX, 22, fieldW, 28, false); card.Controls.Add(tName);
 
-            Label l2 = Mini("密码", right, 84); card.Controls.Add(l2);
+            Label l2 = Mini("密码", labelX, 84); card.Controls.Add(l2);
             tPass = Ui.Txt(fieldX, 80, fieldW, 28, true); card.Controls.Add(tPass);
             // Placed inside the right edge of the password box and brought to the front so the box
             // does not cover it.
-            PictureBox pAll = Ui.Eye(tPass); pAll.Location = new Point(tPass.Right - 22, tPass.Top + 8); card.Controls.Add(pAll); pAll.BringToFront();
-            Label l3 = Mini("确认密码", right, 128); card.Controls.Add(l3);
+            PictureBox eye = Ui.Eye(tPass); eye.Location = new Point(tPass.Right - 22, tPass.Top + 8); card.Controls.Add(eye); eye.BringToFront();
+            Label l3 = Mini("确认密码", labelX, 128); card.Controls.Add(l3);
             tPass2 = Ui.Txt(fieldX, 124, fieldW, 28, true); card.Controls.Add(tPass2);
 
-            Label l4 = Mini("邮箱", right, 172); card.Controls.Add(l4);
+            Label l4 = Mini("邮箱", labelX, 172); card.Controls.Add(l4);
             tEmail = Ui.Txt(fieldX, 168, 168, 28, false); tEmail.ImeMode = ImeMode.Off; tEmail.MaxLength = 64; card.Controls.Add(tEmail);
             Button q1 = Ui.Btn("@", fieldX + 172, 168, 30, 28, false); q1.Font = new Font("Consolas", 11f, FontStyle.Bold);
             // Adds an @ even when one is already there.
@@ -70,7 +70,7 @@ namespace GarviVo
             card.Controls.Add(q2);
             Label hint = Mini("用来收验证码、找回密码", fieldX, 198); card.Controls.Add(hint);
 
-            Label l5 = Mini("验证码", right, 230); card.Controls.Add(l5);
+            Label l5 = Mini("验证码", labelX, 230); card.Controls.Add(l5);
             tCode = Ui.Txt(fieldX, 226, 110, 28, false); tCode.MaxLength = 6; card.Controls.Add(tCode);
             Button btnCode = Ui.Btn("获取验证码", fieldX + 118, 225, 140, 30, false);
             btnCode.Click += delegate { DoSendCode(btnCode); };
@@ -227,12 +227,12 @@ namespace GarviVo
                         // closes.
                         AppSession.FillFrom(lg); AppSession.Save();
                         LoggedUser = acc;
-                        using (ConfirmDialog ok2 = new ConfirmDialog("注册成功",
-                            "你的登录账号是 " + acc + "（系统分配，请记下来）。\n现在直接进工作台。", false)) { ok2.ShowDialog(this); }
+                        using (ConfirmDialog dlg = new ConfirmDialog("注册成功",
+                            "你的登录账号是 " + acc + "（系统分配，请记下来）。\n现在直接进工作台。", false)) { dlg.ShowDialog(this); }
                         DialogResult = DialogResult.OK; Close();
                     } else {
-                        using (ConfirmDialog ok2 = new ConfirmDialog("注册成功",
-                            "你的登录账号是 " + acc + "（系统分配）。\n请回登录页用它登录。", false)) { ok2.ShowDialog(this); }
+                        using (ConfirmDialog dlg = new ConfirmDialog("注册成功",
+                            "你的登录账号是 " + acc + "（系统分配）。\n请回登录页用它登录。", false)) { dlg.ShowDialog(this); }
                         // A failed sign-in returns Cancel with LoggedUser left empty, the same as
                         // the Cancel button.
                         DialogResult = DialogResult.Cancel; Close();

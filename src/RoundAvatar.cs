@@ -4,9 +4,9 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace GarviVo {
-  // 圆形头像：有图画图，没图画深绿圆底 + 名字首字（Text1 为空只画浅绿圆底）
+  // 圆形头像：有图画图，没图画深绿圆底 + 名字首字（Initial 为空只画浅绿圆底）
   public class RoundAvatar : Control {
-    public string Text1 = "";
+    public string Initial = "";
     public Image Img;
     public RoundAvatar() { SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true); Cursor = Cursors.Hand; }
     protected override void OnPaint(PaintEventArgs e) {
@@ -16,10 +16,10 @@ namespace GarviVo {
       using (GraphicsPath gp = new GraphicsPath()) {
         gp.AddEllipse(r);
         if (Img != null) { g.SetClip(gp); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(Img, r); g.ResetClip(); return; }
-        using (SolidBrush b = new SolidBrush(Text1.Length > 0 ? Ui.Deep : Color.FromArgb(224, 236, 229))) g.FillPath(b, gp);
+        using (SolidBrush b = new SolidBrush(Initial.Length > 0 ? Ui.Deep : Color.FromArgb(224, 236, 229))) g.FillPath(b, gp);
       }
       using (Font f = new Font("Microsoft YaHei", Height * 0.36f, FontStyle.Bold, GraphicsUnit.Pixel))
-        TextRenderer.DrawText(g, Text1, f, r, Ui.Cream, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+        TextRenderer.DrawText(g, Initial, f, r, Ui.Cream, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
   }
 }

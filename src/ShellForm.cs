@@ -377,7 +377,7 @@ namespace GarviVo
         {
             var term = new PromoTerminal();
             PromoPanel p = term.Promo;
-            var hud = new PromoHud2(submit ? "报活动" : "报活动 · 试跑（不提交）");
+            var hud = new PromoHud(submit ? "报活动" : "报活动 · 试跑（不提交）");
             term.FormClosed += delegate { try { hud.Close(); } catch { } };
             term.Show(this);
             hud.ShowTop(this);

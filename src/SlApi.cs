@@ -676,7 +676,7 @@ namespace GarviVo
                     if (clientId.Length == 0 || apiKey.Length == 0) continue;
                     if (!first) sb.Append(',');
                     first = false;
-                    sb.Append("{\"name\":\"").Append(Esc4(name)).Append("\",\"clientId\":\"").Append(Esc4(clientId)).Append("\",\"apiKey\":\"").Append(Esc4(apiKey)).Append("\"}");
+                    sb.Append("{\"name\":\"").Append(JsonEsc(name)).Append("\",\"clientId\":\"").Append(JsonEsc(clientId)).Append("\",\"apiKey\":\"").Append(JsonEsc(apiKey)).Append("\"}");
                 }
                 sb.Append("]");
                 // If no row was written the result is "", not "[]". PushKeysAndRefresh relies on
@@ -689,7 +689,7 @@ namespace GarviVo
         /// Fields come from single lines split on tabs, so they never contain a newline or tab.
         /// Only backslash and double quote are escaped.
         /// </summary>
-        private static string Esc4(string s) { return s == null ? "" : s.Replace("\\","\\\\").Replace("\"","\\\""); }
+        private static string JsonEsc(string s) { return s == null ? "" : s.Replace("\\","\\\\").Replace("\"","\\\""); }
 
         /// <summary>推店铺密钥表 JSON（ "[{name,clientId,apiKey}, ...]" ）到服务端</summary>
         public static Dictionary<string, object> PushStoreKeys(string storesJson)

@@ -32,7 +32,7 @@ namespace GarviVo.Tests
                 PromoTerminal term = null;
                 Assert.True(Pump(() => (term = Application.OpenForms.OfType<PromoTerminal>().FirstOrDefault()) != null && term.Promo.IsWaitingUser, 90000));
                 // 小窗的「停止」「暂停」和面板自己的一样：面板按钮变「继续」、面板日志记一行，点它接着跑
-                var hud = Application.OpenForms.OfType<PromoHud2>().Single();
+                var hud = Application.OpenForms.OfType<PromoHud>().Single();
                 Btn(hud, "停止").PerformClick();
                 Assert.True(term.Promo.StopRequested);
                 Btn(term, "继续").PerformClick();

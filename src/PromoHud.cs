@@ -4,7 +4,7 @@ using System.Windows.Forms;
 // 简洁始终置顶的"活指标"小窗 —— 勾选数 / 改价数 / 失败数 / 重试数 / 当前动作
 namespace GarviVo
 {
-    public class PromoHud2 : Form
+    public class PromoHud : Form
     {
         Label lblTitle, lblStat, lblNow;
         RichTextBox log;
@@ -22,7 +22,7 @@ namespace GarviVo
         // 远程暂停控制：外部要求暂停/继续时用，同步本地状态 + 文案
         public void SetPaused(bool v) { SafeInvoke(()=>{ Paused=v; if(btnPause!=null) btnPause.Text=v?"继续":"暂停"; if(lblNow!=null) lblNow.Text=v?"已暂停（点「继续」接着跑）":"运行中…"; }); }
         Button btnPause;           // 「暂停/继续」按钮
-        public PromoHud2(string title)
+        public PromoHud(string title)
         {
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = true; TopMost = true;
