@@ -165,32 +165,32 @@ namespace GarviVo
 
             // The nav buttons are 44 px apart: 90, 134, 178, 222, 266. The hidden join and create
             // buttons share 134 and 178 with the team and companion buttons.
-            bHome = NavBtn("我的主页", 90); ((NavButton)(object)bHome).DotStyle = true;
+            bHome = NavBtn("我的主页", 90); ((NavButton)bHome).DotStyle = true;
             bHome.Click += delegate { ShowPage("home"); };
             nav.Controls.Add(bHome);
 
             // Ozon团队（第二个）
-            bTeam = NavBtn("Ozon团队", 134); ((NavButton)(object)bTeam).DotStyle = true;
+            bTeam = NavBtn("Ozon团队", 134); ((NavButton)bTeam).DotStyle = true;
             bTeam.Click += delegate { ShowPage("team"); };
             // 表格入口（隐藏）；快手团队占第三个位置
-            Button bTableNav = NavBtn("表格", 178); ((NavButton)(object)bTableNav).DotStyle = true; bKefuNav = NavBtn("快手团队", 178); ((NavButton)(object)bKefuNav).DotStyle = true; bKefuNav.Click += delegate { ShowPage("kefu"); }; nav.Controls.Add(bKefuNav); bTableNav.Visible = false;
+            Button bTableNav = NavBtn("表格", 178); ((NavButton)bTableNav).DotStyle = true; bKefuNav = NavBtn("快手团队", 178); ((NavButton)bKefuNav).DotStyle = true; bKefuNav.Click += delegate { ShowPage("kefu"); }; nav.Controls.Add(bKefuNav); bTableNav.Visible = false;
             bTableNav.Click += delegate { Program.openTable = true; OpenWorkbench(); };
             nav.Controls.Add(bTableNav);
 
             nav.Controls.Add(bTeam);
-            bJoin = NavBtn("加入团队", 134); ((NavButton)(object)bJoin).DotStyle = true; bJoin.Visible = false;
+            bJoin = NavBtn("加入团队", 134); ((NavButton)bJoin).DotStyle = true; bJoin.Visible = false;
             // Whether this button leaves or joins follows the current team: with a team it leaves,
             // without one it opens the join page. FillLocal and RefreshMe change its text to
             // match.
             bJoin.Click += delegate { if (AppSession.Team.Length > 0) DoLeaveTeam(); else ShowPage("join"); };
             nav.Controls.Add(bJoin);
-            bCreate = NavBtn("创建团队", 178); ((NavButton)(object)bCreate).DotStyle = true; bCreate.Visible = false;
+            bCreate = NavBtn("创建团队", 178); ((NavButton)bCreate).DotStyle = true; bCreate.Visible = false;
             bCreate.Click += delegate { ShowPage("create"); };
             nav.Controls.Add(bCreate);
-            bAcct = NavBtn("设置", 222); ((NavButton)(object)bAcct).DotStyle = true;
+            bAcct = NavBtn("设置", 222); ((NavButton)bAcct).DotStyle = true;
             bAcct.Click += delegate { ShowPage("acct"); };
             nav.Controls.Add(bAcct);
-            Button bLogout = NavBtn("退出登录", 266); ((NavButton)(object)bLogout).DotStyle = true;
+            Button bLogout = NavBtn("退出登录", 266); ((NavButton)bLogout).DotStyle = true;
             // Logout clears the session and auth and closes with DialogResult.Cancel. exiting is
             // set first for the same reason as in OnFormClosing, and it tells OnFormClosing the
             // user has already confirmed.
@@ -1293,7 +1293,7 @@ namespace GarviVo
                 lblKMsg.Text = "正在启动笙林快手…";
                 // The state refresh is posted rather than called directly, so it runs after this
                 // handler returns and the new process has a moment to appear.
-                Action rs = delegate { try { RefreshKefuState(); } catch { } }; BeginInvoke((Action)rs);
+                BeginInvoke((Action)delegate { try { RefreshKefuState(); } catch { } });
             }
             catch (Exception ex) { lblKMsg.Text = "启动失败：" + ex.Message; }
         }

@@ -267,7 +267,6 @@ public class OwnerPanelForm : Form {
         // Disabling refresh keeps teams, users and audit from being loaded twice at once.
         // LoadStats and LoadAnns below are not covered by this and run in parallel.
         btnRefresh.Enabled = false;
-        string tok = SlApi.Token;
         Task.Factory.StartNew(() => {
             var teams = SlApi.AdminTeams();
             var users = SlApi.AdminUsers();
