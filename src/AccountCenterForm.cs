@@ -92,7 +92,7 @@ namespace GarviVo
             Text = "renletor  v" + Program.AppVersion; try { Icon = Icons.App(); } catch { }
             Size = new Size(980, 660);
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = Color.FromArgb(242, 244, 241);
+            BackColor = Ui.Bg;
             Font = new Font("Microsoft YaHei", 9.0f);
             // The client area is 600 × 633 (520 + 113). The nav takes 150 px of the width, leaving
             // body 450 px.
@@ -126,12 +126,12 @@ namespace GarviVo
             { Graphics g = e3.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
              // The rounded square is four 90° arcs of radius 8 at the corners. CloseFigure joins
              // them with straight edges.
-             using (var gp = new GraphicsPath()) { int q = 8, x2 = nlogoImg.Width - 1, y2 = nlogoImg.Height - 1; gp.AddArc(0, 0, q * 2, q * 2, 180, 90); gp.AddArc(x2 - q * 2, 0, q * 2, q * 2, 270, 90); gp.AddArc(x2 - q * 2, y2 - q * 2, q * 2, q * 2, 0, 90); gp.AddArc(0, y2 - q * 2, q * 2, q * 2, 90, 90); gp.CloseFigure(); using (var br = new SolidBrush(Color.FromArgb(20, 51, 38))) g.FillPath(br, gp); }
-             using (var lf = new Font("Microsoft YaHei", 11, FontStyle.Bold)) TextRenderer.DrawText(g, "笙", lf, nlogoImg.ClientRectangle, Color.FromArgb(242, 231, 201), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); };
+             using (var gp = new GraphicsPath()) { int q = 8, x2 = nlogoImg.Width - 1, y2 = nlogoImg.Height - 1; gp.AddArc(0, 0, q * 2, q * 2, 180, 90); gp.AddArc(x2 - q * 2, 0, q * 2, q * 2, 270, 90); gp.AddArc(x2 - q * 2, y2 - q * 2, q * 2, q * 2, 0, 90); gp.AddArc(0, y2 - q * 2, q * 2, q * 2, 90, 90); gp.CloseFigure(); using (var br = new SolidBrush(Ui.Deep)) g.FillPath(br, gp); }
+             using (var lf = new Font("Microsoft YaHei", 11, FontStyle.Bold)) TextRenderer.DrawText(g, "笙", lf, nlogoImg.ClientRectangle, Ui.Cream, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); };
             nav.Controls.Add(nlogoImg);
             Label glogo = new Label();
-            glogo.Text = "笙"; glogo.ForeColor = Color.FromArgb(242, 231, 201);
-            glogo.BackColor = Color.FromArgb(20, 51, 38);
+            glogo.Text = "笙"; glogo.ForeColor = Ui.Cream;
+            glogo.BackColor = Ui.Deep;
             glogo.Font = new Font("Microsoft YaHei", 11, FontStyle.Bold);
             glogo.TextAlign = ContentAlignment.MiddleCenter;
             glogo.Size = new Size(30, 30);
@@ -147,7 +147,7 @@ namespace GarviVo
             nav.Controls.Add(brand);
             Label brand2 = new Label();
             brand2.Text = "账号与团队";
-            brand2.ForeColor = Color.FromArgb(152, 164, 157);
+            brand2.ForeColor = Ui.Gray;
             brand2.Font = new Font("Microsoft YaHei", 8.5f);
             brand2.AutoSize = true;
             brand2.Location = new Point(58, 40);
@@ -156,7 +156,7 @@ namespace GarviVo
 
             Label sec = new Label();
             sec.Text = "导航";
-            sec.ForeColor = Color.FromArgb(152, 164, 157);
+            sec.ForeColor = Ui.Gray;
             sec.Font = new Font("Microsoft YaHei", 8.0f);
             sec.AutoSize = true;
             sec.Location = new Point(20, 66);
@@ -208,7 +208,7 @@ namespace GarviVo
             body.Location = new Point(150, 0);
             body.Size = new Size(ClientSize.Width - 150, ClientSize.Height);
             body.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-            body.BackColor = Color.FromArgb(242, 244, 241);
+            body.BackColor = Ui.Bg;
             Controls.Add(body);
 
             // All pages are built into body before FillLocal and ShowPage, because those write to
@@ -279,7 +279,7 @@ namespace GarviVo
         {
             pHome = new Panel();
             pHome.Dock = DockStyle.Fill;
-            pHome.BackColor = Color.FromArgb(242, 244, 241);
+            pHome.BackColor = Ui.Bg;
             body.Controls.Add(pHome);
 
             // W is the body width minus 48, with a floor of 620. With the 450 px body, 402 is
@@ -292,7 +292,7 @@ namespace GarviVo
             top.Paint += delegate(object s2, PaintEventArgs e2) { using (Pen lp = new Pen(Color.FromArgb(228, 233, 229))) e2.Graphics.DrawLine(lp, 0, top.Height - 1, top.Width, top.Height - 1); };
             pHome.Controls.Add(top);
             Label tt = new Label(); tt.Text = "我的主页"; tt.Font = new Font("Microsoft YaHei", 11.5f, FontStyle.Bold); tt.ForeColor = Color.FromArgb(27, 43, 34); tt.AutoSize = true; tt.Location = new Point(22, 16); tt.BackColor = Color.White; top.Controls.Add(tt);
-            Label td = new Label(); td.Text = "账号 · 团队 · 消息"; td.Font = new Font("Microsoft YaHei", 8.5f); td.ForeColor = Color.FromArgb(152, 164, 157); td.AutoSize = true; td.Location = new Point(96, 19); td.BackColor = Color.White; top.Controls.Add(td);
+            Label td = new Label(); td.Text = "账号 · 团队 · 消息"; td.Font = new Font("Microsoft YaHei", 8.5f); td.ForeColor = Ui.Gray; td.AutoSize = true; td.Location = new Point(96, 19); td.BackColor = Color.White; top.Controls.Add(td);
             // 右上：头像按钮（隐藏）+ 信箱
             RoundAvatar hAv = new RoundAvatar();
             hAv.Initial = AppSession.Name.Length > 0 ? AppSession.Name.Substring(0, 1) : "笙";
@@ -304,7 +304,7 @@ namespace GarviVo
             // The envelope is a rectangle inset 6 px and 7 px. Two lines from its top corners meet
             // at its centre to form the flap. For 28 × 24 the rectangle is (6, 7, 15, 9).
             btnMail.Paint += delegate(object s2, PaintEventArgs e2)
-            { Graphics g = e2.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; using (Pen bp = new Pen(Color.FromArgb(20, 51, 38), 1.4f)) { Rectangle rr = new Rectangle(6, 7, btnMail.Width - 13, btnMail.Height - 15); g.DrawRectangle(bp, rr); g.DrawLine(bp, rr.Left, rr.Top, rr.Left + rr.Width / 2, rr.Top + rr.Height / 2); g.DrawLine(bp, rr.Right, rr.Top, rr.Left + rr.Width / 2, rr.Top + rr.Height / 2); } };
+            { Graphics g = e2.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; using (Pen bp = new Pen(Ui.Deep, 1.4f)) { Rectangle rr = new Rectangle(6, 7, btnMail.Width - 13, btnMail.Height - 15); g.DrawRectangle(bp, rr); g.DrawLine(bp, rr.Left, rr.Top, rr.Left + rr.Width / 2, rr.Top + rr.Height / 2); g.DrawLine(bp, rr.Right, rr.Top, rr.Left + rr.Width / 2, rr.Top + rr.Height / 2); } };
             btnMail.Click += delegate { ShowMsgList(); };
             btnMail.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnMail.Location = new Point(body.ClientSize.Width - 86, 14);
@@ -319,14 +319,14 @@ namespace GarviVo
             lblHello = new Label();
             lblHello.Text = "你好"; lblHello.Font = new Font("Microsoft YaHei", 15, FontStyle.Bold);
             lblHello.ForeColor = Color.FromArgb(27, 43, 34); lblHello.AutoSize = true;
-            lblHello.Location = new Point(24, 70); lblHello.BackColor = Color.FromArgb(242, 244, 241); pHome.Controls.Add(lblHello);
+            lblHello.Location = new Point(24, 70); lblHello.BackColor = Ui.Bg; pHome.Controls.Add(lblHello);
             // 统一头像：放在问候语后面（圆形）
             RoundAvatar helloAv = new RoundAvatar();
             helloAv.Name = "helloAv";
             helloAv.Initial = ""; // 没图就不显示字母
             helloAv.Size = new Size(40, 40);
             helloAv.Location = new Point(150, 62);
-            helloAv.BackColor = Color.FromArgb(242, 244, 241);
+            helloAv.BackColor = Ui.Bg;
             pHome.Controls.Add(helloAv);
             // 头像跟着名字走（名字变化时重新定位）
             Action placeHelloAv = delegate
@@ -371,9 +371,9 @@ namespace GarviVo
             lblDate = new Label();
             lblDate.Text = DateTime.Now.ToString("yyyy年M月d日 dddd HH:mm");
             lblDate.Font = new Font("Microsoft YaHei", 8.5f);
-            lblDate.ForeColor = Color.FromArgb(152, 164, 157);
+            lblDate.ForeColor = Ui.Gray;
             lblDate.AutoSize = true; lblDate.Location = new Point(174, 80);
-            lblDate.BackColor = Color.FromArgb(242, 244, 241); pHome.Controls.Add(lblDate); lblDate.Visible = false;
+            lblDate.BackColor = Ui.Bg; pHome.Controls.Add(lblDate); lblDate.Visible = false;
 
             int gap = 16;
             int half = (W - gap) / 2;
@@ -566,7 +566,7 @@ namespace GarviVo
             lblVer.Size = new Size(300, 20);
             lblVer.ForeColor = Color.FromArgb(120, 134, 126);
             lblVer.Font = new Font("Microsoft YaHei", 8.5f);
-            lblVer.BackColor = Color.FromArgb(242, 244, 241);
+            lblVer.BackColor = Ui.Bg;
             lblVer.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             nav.Controls.Add(lblVer);
             try
@@ -614,7 +614,7 @@ namespace GarviVo
         {
             pJoin = new Panel();
             pJoin.Dock = DockStyle.Fill;
-            pJoin.BackColor = Color.FromArgb(242, 244, 241);
+            pJoin.BackColor = Ui.Bg;
             pJoin.Visible = false;
             body.Controls.Add(pJoin);
 
@@ -646,7 +646,7 @@ namespace GarviVo
         {
             pCreate = new Panel();
             pCreate.Dock = DockStyle.Fill;
-            pCreate.BackColor = Color.FromArgb(242, 244, 241);
+            pCreate.BackColor = Ui.Bg;
             pCreate.Visible = false;
             body.Controls.Add(pCreate);
 
@@ -694,7 +694,7 @@ namespace GarviVo
         {
             pTeam = new Panel();
             pTeam.Dock = DockStyle.Fill;
-            pTeam.BackColor = Color.FromArgb(242, 244, 241);
+            pTeam.BackColor = Ui.Bg;
             pTeam.Visible = false;
             body.Controls.Add(pTeam);
 
@@ -1037,7 +1037,7 @@ namespace GarviVo
             // fields. The 3 s poll below runs whether or not this page is showing.
             pKefu = new Panel();
             pKefu.Dock = DockStyle.Fill;
-            pKefu.BackColor = Color.FromArgb(242, 244, 241);
+            pKefu.BackColor = Ui.Bg;
             pKefu.Visible = false;
             body.Controls.Add(pKefu);
 
@@ -1438,7 +1438,7 @@ namespace GarviVo
         {
             pAcct = new Panel();
             pAcct.Dock = DockStyle.Fill;
-            pAcct.BackColor = Color.FromArgb(242, 244, 241);
+            pAcct.BackColor = Ui.Bg;
             pAcct.Visible = false;
             pAcct.AutoScroll = true; // 通用设置往下排，窗口放不下时可以滚动
             body.Controls.Add(pAcct);
@@ -1637,7 +1637,7 @@ namespace GarviVo
             // ====== 通用设置（和"账号设置"并列） ======
             Label tt3 = new Label();
             tt3.Text = "通用设置"; tt3.Font = new Font("Microsoft YaHei", 12.5f, FontStyle.Bold);
-            tt3.ForeColor = Color.FromArgb(27, 43, 34); tt3.AutoSize = true; tt3.Location = new Point(20, 340); tt3.BackColor = Color.FromArgb(242, 244, 241); pAcct.Controls.Add(tt3);
+            tt3.ForeColor = Color.FromArgb(27, 43, 34); tt3.AutoSize = true; tt3.Location = new Point(20, 340); tt3.BackColor = Ui.Bg; pAcct.Controls.Add(tt3);
             RoundPanel pn = Card(20, 372, 420, 178);
         pAcct.Controls.Add(pn);
             Label n1 = new Label(); n1.Text = "自动进入 Ozon 工作台"; n1.Font = new Font("Microsoft YaHei", 10f); n1.ForeColor = Color.FromArgb(44, 58, 52); n1.AutoSize = true; n1.Location = new Point(18, 22); n1.BackColor = Color.White; pn.Controls.Add(n1);
@@ -1747,7 +1747,7 @@ namespace GarviVo
             try
             {
                 Graphics pg = e.Graphics; pg.SmoothingMode = SmoothingMode.AntiAlias;
-                int top = (int)Math.Round(pillY); var r = new Rectangle(0, top, Math.Min(150, nav.ClientSize.Width) - 1, 44);
+                int top = (int)Math.Round(pillY); var r = new Rectangle(0, top, Math.Min(150, nav.ClientSize.Width) - 1, NavButton.PillH);
                 using (var p = new GraphicsPath())
                 {
                     int rr = 9;

@@ -249,7 +249,7 @@ public class OwnerPanelForm : Form {
             g.DefaultCellStyle.BackColor = Color.White;
             g.DefaultCellStyle.ForeColor = Color.FromArgb(27, 43, 34);
             g.DefaultCellStyle.SelectionBackColor = Color.FromArgb(233, 242, 236);
-            g.DefaultCellStyle.SelectionForeColor = Color.FromArgb(20, 51, 38);
+            g.DefaultCellStyle.SelectionForeColor = Ui.Deep;
             g.DefaultCellStyle.Font = new Font("Microsoft YaHei", 9f);
             g.DefaultCellStyle.Padding = new Padding(8, 0, 8, 0);
             g.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(252, 250, 244);

@@ -64,7 +64,7 @@ namespace GarviVo
             TextBoxExt.PlaceholderTextSafe(tCode, "6 位验证码");
 
             lblTip = new Label(); lblTip.Location = new Point(24, 300); lblTip.Size = new Size(370, 40);
-            lblTip.ForeColor = Color.FromArgb(176, 58, 46);
+            lblTip.ForeColor = Ui.Red;
             Controls.Add(lblTip);
 
             btnOk = new Button(); btnOk.Text = "确定"; btnOk.Location = new Point(200, 336); btnOk.Size = new Size(96, 32);
@@ -154,7 +154,7 @@ namespace GarviVo
                     }
                     else
                     {
-                        lblTip.ForeColor = Color.FromArgb(176, 58, 46);
+                        lblTip.ForeColor = Ui.Red;
                         string err = r.ContainsKey("error") ? Convert.ToString(r["error"]) : "";
                         // Only too_fast gets a friendly text; any other code is shown raw.
                         lblTip.Text = err == "too_fast" ? "发送太频繁，等 1 分钟再试" : ("发送失败：" + err);
@@ -202,7 +202,7 @@ namespace GarviVo
                         else if (err == "weak_pass") display = "新密码太弱（至少 8 位，含字母和数字）";
                         else if (err == "code_expired") display = "验证码已过期，重新发送";
                         else if (err == "bad_code") display = "验证码不对";
-                        lblTip.ForeColor = Color.FromArgb(176, 58, 46);
+                        lblTip.ForeColor = Ui.Red;
                         lblTip.Text = "修改失败：" + display;
                     }
                 });

@@ -21,17 +21,17 @@ namespace GarviVo
             Text = "renletor · 注册";
             FormBorderStyle = FormBorderStyle.FixedDialog; StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = false; MinimizeBox = false; ClientSize = new Size(440, 600);
-            BackColor = Color.FromArgb(242, 244, 241); Font = new Font("Microsoft YaHei", 9f);
+            BackColor = Ui.Bg; Font = new Font("Microsoft YaHei", 9f);
             // A failure to load the icon is ignored and the form opens without it.
             try { Icon = Icons.App(); } catch { }
 
             Panel head = new Panel();
-            head.Dock = DockStyle.Top; head.Height = 72; head.BackColor = Color.FromArgb(20, 51, 38);
+            head.Dock = DockStyle.Top; head.Height = 72; head.BackColor = Ui.Deep;
             Label t1 = new Label(); t1.Text = "注册新账号"; t1.ForeColor = Color.FromArgb(245, 232, 200);
-            t1.Font = new Font("Microsoft YaHei", 13f, FontStyle.Bold); t1.AutoSize = false; t1.BackColor = Color.FromArgb(20, 51, 38);
+            t1.Font = new Font("Microsoft YaHei", 13f, FontStyle.Bold); t1.AutoSize = false; t1.BackColor = Ui.Deep;
             t1.Location = new Point(20, 14); t1.Size = new Size(300, 26);
             Label t2 = new Label(); t2.Text = "名字 + 邮箱 + 密码，登录账号自动分配";
-            t2.ForeColor = Color.FromArgb(163, 192, 174); t2.Font = new Font("Microsoft YaHei", 8.5f); t2.AutoSize = false; t2.BackColor = Color.FromArgb(20, 51, 38);
+            t2.ForeColor = Color.FromArgb(163, 192, 174); t2.Font = new Font("Microsoft YaHei", 8.5f); t2.AutoSize = false; t2.BackColor = Ui.Deep;
             t2.Location = new Point(22, 42); t2.Size = new Size(380, 20);
             head.Controls.Add(t1); head.Controls.Add(t2); Controls.Add(head);
 
@@ -77,7 +77,7 @@ namespace GarviVo
             card.Controls.Add(btnCode);
 
             msg = new Label(); msg.Text = ""; msg.Location = new Point(fieldX, 268); msg.Size = new Size(270, 56);
-            msg.ForeColor = Color.FromArgb(176, 58, 46); msg.BackColor = Color.White; msg.Font = new Font("Microsoft YaHei", 8.5f);
+            msg.ForeColor = Ui.Red; msg.BackColor = Color.White; msg.Font = new Font("Microsoft YaHei", 8.5f);
             card.Controls.Add(msg);
 
             Button cancel = Ui.Btn("取消", 110, 536, 120, 40, false); cancel.Click += delegate { DialogResult = DialogResult.Cancel; Close(); }; Controls.Add(cancel);
@@ -131,7 +131,7 @@ namespace GarviVo
         void DoSendCode(Button btn)
         {
             string err = CheckFields(false);
-            if (err.Length > 0) { msg.ForeColor = Color.FromArgb(176, 58, 46); msg.Text = err; return; }
+            if (err.Length > 0) { msg.ForeColor = Ui.Red; msg.Text = err; return; }
             // Checked after validation, so field errors still show during the countdown. The
             // button is re-enabled once the reply arrives, so this guard is what blocks sends
             // during the 60 seconds.
@@ -160,7 +160,7 @@ namespace GarviVo
                     if (!okk) {
                         tPass.ReadOnly = tPass2.ReadOnly = assigned.Length > 0;
                         btn.Text = "获取验证码";
-                        msg.ForeColor = Color.FromArgb(176, 58, 46);
+                        msg.ForeColor = Ui.Red;
                         if (e2 == "name_taken") msg.Text = "这个用户名称已经有人用了，换一个";
                         else if (e2 == "email_taken") msg.Text = "这个邮箱已经注册过账号了";
                         else if (e2 == "weak_pass") msg.Text = "密码太简单（至少 8 位，含字母和数字）";
@@ -171,7 +171,7 @@ namespace GarviVo
                     // Set even when the mail failed, so the next click resends instead of signing
                     // up again.
                     assigned = acc;
-                    msg.ForeColor = (mailErr.Length > 0) ? Color.FromArgb(176, 58, 46) : Color.FromArgb(31, 107, 74);
+                    msg.ForeColor = (mailErr.Length > 0) ? Ui.Red : Ui.Green;
                     msg.Text = (mailErr.Length > 0) ? ("验证码没发出去（" + mailErr + "），可点重发") : "验证码已发到邮箱，15 分钟内有效（没收到看垃圾箱）";
                     // The cooldown starts even if the mail was not sent.
                     codeWait = 60; btn.Text = "60 秒后可重发";
@@ -193,10 +193,10 @@ namespace GarviVo
         void DoRegister()
         {
             string err = CheckFields(true);
-            if (err.Length > 0) { msg.ForeColor = Color.FromArgb(176, 58, 46); msg.Text = err; return; }
+            if (err.Length > 0) { msg.ForeColor = Ui.Red; msg.Text = err; return; }
             // The account id comes only from a successful send, so registering without one is
             // refused.
-            if (assigned.Length == 0) { msg.ForeColor = Color.FromArgb(176, 58, 46); msg.Text = "请先点「获取验证码」"; return; }
+            if (assigned.Length == 0) { msg.ForeColor = Ui.Red; msg.Text = "请先点「获取验证码」"; return; }
             ok.Enabled = false; ok.Text = "提交中…"; msg.ForeColor = Color.FromArgb(31, 107, 74); msg.Text = "正在验证…";
             // Login uses the assigned account id, not the display name.
             string acc = assigned, em = NormalizeEmail(tEmail.Text), pw = tPass.Text, cd = tCode.Text.Trim();
@@ -207,7 +207,7 @@ namespace GarviVo
                     string e3 = r.ContainsKey("error") ? Convert.ToString(r["error"]) : "";
                     this.BeginInvoke((Action)delegate {
                         ok.Enabled = true; ok.Text = "完成注册";
-                        msg.ForeColor = Color.FromArgb(176, 58, 46);
+                        msg.ForeColor = Ui.Red;
                         if (e3 == "bad_code") msg.Text = "验证码不对，再对一下邮件";
                         else if (e3 == "code_expired") msg.Text = "验证码过期了，点「获取验证码」重发";
                         else if (e3 == "too_many_tries") msg.Text = "试错太多次，点重发验证码";

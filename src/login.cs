@@ -25,15 +25,15 @@ namespace GarviVo {
       StartPosition = FormStartPosition.CenterScreen;
       MaximizeBox = false; MinimizeBox = false;
       ClientSize = new Size(440, 406);
-      BackColor = Color.FromArgb(242, 244, 241);
+      BackColor = Ui.Bg;
       Font = new Font("Microsoft YaHei", 9f);
       DoubleBuffered = true;
       // 顶部品牌条：白底，左侧一个深绿方块标志，右边标题和副标题
       Panel head = new Panel();
       head.Dock = DockStyle.Top; head.Height = 76; head.BackColor = Color.White;
       Label mark = new Label();
-      mark.Text = "笙"; mark.ForeColor = Color.FromArgb(242, 231, 201);
-      mark.BackColor = Color.FromArgb(20, 51, 38);
+      mark.Text = "笙"; mark.ForeColor = Ui.Cream;
+      mark.BackColor = Ui.Deep;
       mark.Font = new Font("Microsoft YaHei", 11f, FontStyle.Bold);
       mark.TextAlign = ContentAlignment.MiddleCenter; mark.Size = new Size(32, 32);
       mark.Location = new Point(22, 14);
@@ -42,7 +42,7 @@ namespace GarviVo {
       ht.Font = new Font("Microsoft YaHei", 13f, FontStyle.Bold);
       ht.AutoSize = false; ht.BackColor = Color.White; ht.TextAlign = ContentAlignment.MiddleLeft;
       ht.Location = new Point(62, 12); ht.Size = new Size(320, 26);
-      Label hs = new Label(); hs.Text = "账号 · 团队 · 工作台"; hs.ForeColor = Color.FromArgb(152, 164, 157);
+      Label hs = new Label(); hs.Text = "账号 · 团队 · 工作台"; hs.ForeColor = Ui.Gray;
       hs.Font = new Font("Microsoft YaHei", 8.5f);
       hs.AutoSize = false; hs.BackColor = Color.White; hs.TextAlign = ContentAlignment.MiddleLeft;
       hs.Location = new Point(64, 38); hs.Size = new Size(320, 20);
