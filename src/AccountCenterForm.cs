@@ -2371,7 +2371,7 @@ public void ShowKicked()
             string oldp = tOldPass.Text, p1 = tNewPass.Text, p2 = tNewPass2.Text;
             if (oldp.Length == 0) { MessageBox.Show("请输入旧密码"); tOldPass.Focus(); return; }
             // The new password needs 8 or more characters, at least one ASCII letter and at least
-            // one digit. "abcdefg1" passes; "abcdefgh" and "1234567a" with only… "12345678" fail.
+            // one digit. "abcdefg1" passes; "abcdefgh" and "12345678" fail.
             if (p1.Length < 8 || !Regex.IsMatch(p1, "[A-Za-z]") || !Regex.IsMatch(p1, "\\d")) { MessageBox.Show("新密码至少 8 位，含字母和数字"); tNewPass.Focus(); return; }
             if (p1 != p2) { MessageBox.Show("两次输入不一致"); tNewPass2.Focus(); return; }
             btnSavePass.Enabled = false;

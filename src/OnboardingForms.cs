@@ -241,11 +241,11 @@ namespace GarviVo
     }
 
     // ════════════════════════════ 修改密码 ════════════════════════════
+    /// <summary>
+    /// Sends the new password to "/passwd". Closes with OK only after the server accepts it.
+    /// </summary>
     public class ChangePassForm : Form
     {
-        /// <summary>
-        /// Sends the new password to "/passwd". Closes with OK only after the server accepts it.
-        /// </summary>
         TextBox t1, t2;
         Label msg;
         Button ok;

@@ -230,7 +230,7 @@ public class OwnerPanelForm : Form {
         });
     }
 
-    // 让表格看起来是「表」而不是系统灰框：去掉横线、行高宽松、选中行柔绿
+    // 让表格看起来是「表」而不是系统灰框：去掉竖线、行高宽松、选中行柔绿
     void StyleGrid(DataGridView g) {
         try {
             g.BorderStyle = BorderStyle.None;

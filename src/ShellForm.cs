@@ -122,7 +122,7 @@ namespace GarviVo
             Strip();
         }
 
-        // 重画标签条：当前页白底深绿字
+        // 重画标签条：当前页深绿底米色字
         void Strip()
         {
             strip.SuspendLayout();
